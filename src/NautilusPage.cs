@@ -1,0 +1,433 @@
+using System;
+using Xamarin.Forms;
+using SkiaSharp;
+
+namespace Nautilus
+{
+	/// <summary>
+	/// Tabbed page with one tab for each of the four measured values, built entirely in the
+	/// constructor.
+	/// </summary>
+	public class ParameterPage : TabbedPage
+	{
+		/// <summary>
+		/// The tabs appear in the order of the Children.Add calls below, so reordering those calls
+		/// reorders the tabs.
+		/// </summary>
+		public ParameterPage()
+		{
+			Title = AppResources.Title_ParameterPage;
+			var vt_long = new Label //Langdefintion und Darstellung VELOCITY TIME INTEGRAL
+			{
+				Text = AppResources.VT_long,
+				FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
+				HorizontalOptions = LayoutOptions.Center,
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+			var vt_tb = new Label
+			{
+                Text = AppResources.VT_description,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+
+			var vt_tb_imp = new Label
+			{
+				Text = AppResources.VT_improve,
+                FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+			var vt_tb_fig = new Label
+			{
+				Text = AppResources.VT_fig1,
+                FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+			// Source captions use the smallest named size and are centred to read as credits under
+			// their figure.
+			var vt_tb_src = new Label
+			{
+                Text = AppResources.VT_source1,
+				FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)),
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+			var vt_bw_fig = new Label
+			{
+                Text = AppResources.VT_fig2,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+			var vt_bw_src = new Label
+			{
+                Text = AppResources.VT_source2,
+				FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)),
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+
+			// Each tab gets its own headline label with the same text, because a view can have
+			// only one parent and cannot be shared between the tabs' layouts.
+			var vt_headline3 = new Label
+			{
+				Text = AppResources.howToImprove,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+				FontAttributes = FontAttributes.Bold,
+			};
+
+			var SDNN_long = new Label //Langdefintion und Darstellung SDNN
+			{
+				Text = AppResources.SDNN_long,
+				FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
+				HorizontalOptions = LayoutOptions.Center,
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+			var SDNN_description = new Label //Langdefintion und Darstellung SDNN
+			{
+				Text = AppResources.SDNN_description,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+
+			};
+
+			var SDNN_improve = new Label
+			{
+				Text = AppResources.SDNN_improve,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+			var SDNN_fig1 = new Label
+			{
+				Text = AppResources.SDNN_fig1,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+			var SDNN_src1 = new Label
+			{
+				Text = AppResources.SDNN_source1,
+				FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)),
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+			var SDNN_fig2 = new Label
+			{
+				Text = AppResources.SDNN_fig2,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+			var SDNN_source2 = new Label
+			{
+				Text = AppResources.SDNN_source2,
+				FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)),
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+
+			var SDNN_headline3 = new Label
+			{
+				Text = AppResources.howToImprove,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+				FontAttributes = FontAttributes.Bold,
+			};
+
+			var ae_long = new Label //Langdefintion und Darstellung AE
+			{
+				Text = AppResources.AE_long,
+				FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
+				HorizontalOptions = LayoutOptions.Center,
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+			var ae_description = new Label //Langdefintion und Darstellung AE
+			{
+				Text = AppResources.AE_description,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+
+			};
+
+			var ae_improve = new Label
+			{
+				Text = AppResources.AE_improve,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+			var ae_fig = new Label
+			{
+				Text = AppResources.AE_fig,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+			var ae_source = new Label
+			{
+				Text = AppResources.AE_source,
+				FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)),
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+			var ae_headline3 = new Label
+			{
+				Text = AppResources.howToImprove,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+				FontAttributes = FontAttributes.Bold,
+			};
+
+			var pwv_long = new Label //Langdefintion und Darstellung PWV
+			{
+				Text = AppResources.PWV_long,
+				FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
+				HorizontalOptions = LayoutOptions.Center,
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+			var pwv_description = new Label //Langdefintion und Darstellung PWV
+			{
+				Text = AppResources.PWV_description,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+
+			};
+
+			var pwv_improve = new Label
+			{
+				Text = AppResources.PWV_improve,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+			var pwv_fig = new Label
+			{
+				Text = AppResources.PWV_fig,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+			var pwv_source1 = new Label
+			{
+				Text = AppResources.PWV_source1,
+				FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)),
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+			var pwv_source2 = new Label
+			{
+				Text = AppResources.PWV_source2,
+				FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)),
+				HorizontalTextAlignment = TextAlignment.Center,
+			};
+			var pwv_headline3 = new Label
+			{
+				Text = AppResources.howToImprove,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+				FontAttributes = FontAttributes.Bold,
+			};
+
+			// The stack sits in a ScrollView because text and images together can be taller than
+			// the screen.
+			Children.Add(new ContentPage()
+			{
+				Title = AppResources.VT,
+				Icon = "ic_info_outline_black_24dp.png",
+				Content = new ScrollView()
+				{
+					Content = new StackLayout
+					{
+						Children =
+							{
+								vt_long, vt_tb,
+								new Image()
+								{
+									Source = ImageSource.FromFile("vt1.png")
+								},
+								vt_tb_src,
+								vt_tb_fig,
+								new Image() // Bild zur GF1K
+									{
+										Source = ImageSource.FromFile("vt2.jpg")
+									},
+								vt_bw_fig,
+								vt_headline3, vt_tb_imp
+							},
+
+						Margin = new Thickness(10, 10)
+					}
+				}
+			});
+
+			Children.Add(new ContentPage()
+			{
+				Title = AppResources.SDNN,
+				Icon = "ic_info_outline_black_24dp.png",
+				Content = new ScrollView()
+				{
+					Content = new StackLayout
+					{
+						Children =
+							{
+								SDNN_long, SDNN_description,
+								new Image() //Bild zu SDNN
+									{
+										Source = ImageSource.FromFile("sdnn1.png")
+									},
+                                SDNN_fig1,
+
+                                new Image() //Bild zu SDNN
+                                    {
+                                      Source = ImageSource.FromFile("sdnn2.jpg")
+                                },
+								SDNN_fig2,
+								SDNN_headline3, SDNN_improve
+							},
+
+						Margin = new Thickness(10, 10)
+					}
+				}
+
+			});
+
+			Children.Add(new ContentPage()
+			{
+				Title = AppResources.AE,
+				Icon = "ic_info_outline_black_24dp.png",
+				Content = new ScrollView()
+				{
+					Content = new StackLayout
+					{
+						Children =
+						{
+
+							ae_long , ae_description,
+							new Image() //Bild zu AE
+							{
+								Source = ImageSource.FromFile("ae.png")
+							},
+							ae_fig,
+							ae_headline3, ae_improve
+						},
+
+						Margin = new Thickness(10, 10)
+					}
+				}
+
+
+
+			});
+
+			Children.Add(new ContentPage()
+			{
+				Title = AppResources.PWV,
+				Icon = "ic_info_outline_black_24dp.png",
+				Content = new ScrollView()
+				{
+					Content = new StackLayout
+					{
+						Children =
+						{
+							pwv_long, pwv_description, 
+							new Image() //Bild zu PWV
+									{
+										Source = ImageSource.FromFile("pwv1.jpg")},
+							new Image() //Bild zu PWV
+									{
+										Source = ImageSource.FromFile("pwv2.png")},
+							pwv_source2, pwv_fig, pwv_headline3, 
+							pwv_improve,
+						},
+
+						Margin = new Thickness(10, 10)
+					}
+				}
+
+
+			});
+		}
+	}
+
+    // PAGE with INFO
+    public class AboutPage : ContentPage
+	{
+		/// <summary>
+		/// About page listing the measurement info, device photos, the app version and a tappable
+		/// entry that opens the credits.
+		/// </summary>
+		public AboutPage()
+		{
+			Title = AppResources.Title_AboutPage;
+			var appVersion = new Label
+			{
+				Text = AppResources.appVersion
+			};
+			// The version comes from the resource file, so it only changes when the resources are
+			// rebuilt.
+			var appVersionNumber = new Label
+			{
+				Text = $"{AppResources._VERSION}"
+			};
+			var fwVersion = new Label
+			{
+				Text = AppResources.fwVersion
+            };
+			// The firmware version is read once, while the page is being built; App.bleViewModel
+			// and its nautilusCom must already exist here or the constructor throws, and later
+			// firmware changes are not shown until a new page is created.
+			var fwVersionNumber = new Label
+			{
+                Text = $"{App.bleViewModel.nautilusCom.getFirmwareVersion()}"
+            };
+
+			var label2 = new Label
+			{
+				Text = AppResources.measurementInfo,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+
+			var label3 = new Label
+			{
+				Text = AppResources.Title_CreditPage,
+				HorizontalOptions = LayoutOptions.CenterAndExpand,
+				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+			};
+
+			// A Label has no click event, so a tap gesture recognizer makes the credits entry act
+			// like a link.
+			var tapGestureRecognizer = new TapGestureRecognizer();
+			// Each tap pushes a new credits page; repeated quick taps can push it more than once.
+			tapGestureRecognizer.Tapped += (s, e) => {
+				OnLabelClicked();
+			};
+			label3.GestureRecognizers.Add(tapGestureRecognizer);
+
+			// One-unit-high grey boxes stretched to full width act as horizontal divider lines
+			// around the version row.
+			var bw = new BoxView
+			{
+				HeightRequest = 1,
+				HorizontalOptions = LayoutOptions.FillAndExpand,
+				Color = Color.Gray,
+			};
+
+			var bw2 = new BoxView
+			{
+				HeightRequest = 1,
+				HorizontalOptions = LayoutOptions.FillAndExpand,
+				Color = Color.Gray,
+			};
+
+			// Everything scrolls together, so the credits entry stays reachable below the two
+			// device photos on small screens.
+			Content = new ScrollView()
+			{
+				Content = new StackLayout
+				{
+					Children =
+					{
+						label2,
+						new Image
+						{
+							Source = ImageSource.FromFile("MobileDemo_front_sw_small.jpg")
+						},
+						new Image //Bild für Elektrodenanschluss
+						{
+							Source = ImageSource.FromFile("MobileDemo_back_sw_small.jpg")
+						},
+						bw, new StackLayout{
+							Children =
+							{
+								appVersion, appVersionNumber
+							},
+							Orientation = StackOrientation.Horizontal
+						}, bw2,label3,
+					},
+
+					Margin = new Thickness(10, 10)
+				}
+			};
+		}
+		/// <summary>
+		/// async void because it is called from an event handler; an exception from PushAsync
+		/// cannot be caught by the caller and surfaces on the UI thread.
+		/// </summary>
+		private async void OnLabelClicked()
+		{
+			// PushAsync only works when this page is hosted inside a NavigationPage; otherwise
+			// Navigation throws.
+			await Navigation.PushAsync(new CreditPage());
+		}
+	}
+}
