@@ -13,7 +13,7 @@ using System.Threading;
 
 namespace Nautilus
 {
-    public class BLEViewModel : INotifyPropertyChanged
+    public class BLEViewModel : INotifyPropertyChanged, IBleViewModel
     {
         public static ObservableCollection<DeviceBinding> DiscoveredDevices = new ObservableCollection<DeviceBinding>();
         IDevice _currentDevice;
@@ -162,6 +162,7 @@ namespace Nautilus
         private bool debug = false;
         private string prevResult = "";
         public NautilusCom_t nautilusCom;
+        NautilusCom_i IBleViewModel.nautilusCom => nautilusCom;
         private CancellationTokenSource tokenSource;
 
         public BLEViewModel()
@@ -177,6 +178,7 @@ namespace Nautilus
             tokenSource = new CancellationTokenSource();
             tokenSource.CancelAfter(10000);
             nautilusCom = new NautilusCom_t(480, 480);
+            nautilusCom.SendPacket += async (s, e) => await writeToSimblee(e.packet);
         }
 
         private void DeviceDiscovered(object sender, DeviceEventArgs e)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Plugin.BLE.Abstractions;
-using Plugin.BLE.Abstractions.Extensions;
 using Acr.UserDialogs;
 using Plugin.BLE.Abstractions.Contracts;
 

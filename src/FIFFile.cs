@@ -5,6 +5,7 @@ using System.IO;
 using Xamarin.Forms;
 using System.Linq;
 using System.Text;
+using FileAccess = PCLStorage.FileAccess;
 
 namespace Nautilus
 {

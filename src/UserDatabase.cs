@@ -14,7 +14,7 @@ namespace Nautilus
     /// </summary>
     public class CSVData
     {
-        public CSVData(string user, int timestamp, int sbp, int dbp, int hr)
+        public CSVData(string user, DateTime timestamp, int sbp, int dbp, int hr)
         {
             this.username = user;
             this.timestamp = timestamp;
@@ -23,7 +23,7 @@ namespace Nautilus
             this.hr = hr;
         }
 
-        public int timestamp { get; set; }
+        public DateTime timestamp { get; set; }
         public int sbp { get; set; }
         public int dbp { get; set; }
         public int hr { get; set; }

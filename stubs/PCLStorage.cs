@@ -1,0 +1,113 @@
+// Stand-in for PCLStorage: folders and files of the local file system, over System.IO.
+// Text is written as UTF-8 without a byte order mark.
+using System;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace PCLStorage
+{
+    public enum CreationCollisionOption { GenerateUniqueName, ReplaceExisting, FailIfExists, OpenIfExists }
+    public enum FileAccess { Read, ReadAndWrite }
+
+    public interface IFileSystem
+    {
+        Task<IFolder> GetFolderFromPathAsync(string path);
+    }
+
+    public interface IFolder
+    {
+        Task<IFolder> CreateFolderAsync(string desiredName, CreationCollisionOption option);
+        Task<IFile> CreateFileAsync(string desiredName, CreationCollisionOption option);
+    }
+
+    public interface IFile
+    {
+        Task WriteAllTextAsync(string contents);
+        Task<Stream> OpenAsync(FileAccess fileAccess);
+    }
+
+    public static class FileSystem
+    {
+        public static IFileSystem Current { get; } = new LocalFileSystem();
+    }
+
+    sealed class LocalFileSystem : IFileSystem
+    {
+        public Task<IFolder> GetFolderFromPathAsync(string path)
+        {
+            if (!Directory.Exists(path))
+                throw new DirectoryNotFoundException("Folder not found: " + path);
+            return Task.FromResult<IFolder>(new LocalFolder(path));
+        }
+    }
+
+    sealed class LocalFolder : IFolder
+    {
+        readonly string path;
+
+        public LocalFolder(string path)
+        {
+            this.path = path;
+        }
+
+        public Task<IFolder> CreateFolderAsync(string desiredName, CreationCollisionOption option)
+        {
+            string target = Target(desiredName, option);
+            if (option == CreationCollisionOption.ReplaceExisting && Directory.Exists(target))
+                Directory.Delete(target, true);
+            Directory.CreateDirectory(target);
+            return Task.FromResult<IFolder>(new LocalFolder(target));
+        }
+
+        public Task<IFile> CreateFileAsync(string desiredName, CreationCollisionOption option)
+        {
+            string target = Target(desiredName, option);
+            if (option == CreationCollisionOption.ReplaceExisting || !File.Exists(target))
+                File.Create(target).Dispose();
+            return Task.FromResult<IFile>(new LocalFile(target));
+        }
+
+        // The path to create or open for the name, following the collision option.
+        string Target(string name, CreationCollisionOption option)
+        {
+            string target = Path.Combine(path, name);
+            if (!File.Exists(target) && !Directory.Exists(target))
+                return target;
+            if (option == CreationCollisionOption.FailIfExists)
+                throw new IOException("Already exists: " + target);
+            if (option != CreationCollisionOption.GenerateUniqueName)
+                return target;
+            for (int i = 2; ; i++)
+            {
+                string candidate = Path.Combine(path, Path.GetFileNameWithoutExtension(name) + " (" + i + ")" + Path.GetExtension(name));
+                if (!File.Exists(candidate) && !Directory.Exists(candidate))
+                    return candidate;
+            }
+        }
+    }
+
+    sealed class LocalFile : IFile
+    {
+        readonly string path;
+
+        public LocalFile(string path)
+        {
+            this.path = path;
+        }
+
+        public async Task WriteAllTextAsync(string contents)
+        {
+            using (var writer = new StreamWriter(path, false, new UTF8Encoding(false)))
+                await writer.WriteAsync(contents).ConfigureAwait(false);
+        }
+
+        public Task<Stream> OpenAsync(FileAccess fileAccess)
+        {
+            Stream stream = fileAccess == FileAccess.Read
+                ? new FileStream(path, FileMode.Open, System.IO.FileAccess.Read, FileShare.Read)
+                : new FileStream(path, FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.None);
+            return Task.FromResult(stream);
+        }
+    }
+}
