@@ -291,7 +291,8 @@ namespace Nautilus.Host
                         Cell cell = list.TemplatedItems[i];
                         int index = i;
                         Enable(cell);
-                        items.Add(new Item { Text = indent + "row: " + ((cell as TextCell)?.Text ?? ""), Tap = () => list.NotifyRowTapped(index, cell) });
+                        string text = (cell as TextCell)?.Text ?? ((cell as ViewCell)?.View as Layout<View>)?.Children.OfType<Label>().FirstOrDefault()?.Text;
+                        items.Add(new Item { Text = indent + "row: " + text, Tap = () => list.NotifyRowTapped(index, cell) });
                         if (cell is ViewCell viewCell)
                         {
                             viewCell.View.Layout(new Rectangle(0, 0, 360, 44));
