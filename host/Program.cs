@@ -310,7 +310,7 @@ namespace Nautilus.Host
             if (series is OxyPlot.Series.DataPointSeries points)
                 return points.Points.Count + (points.ItemsSource?.Cast<object>().Count() ?? 0);
             if (series is OxyPlot.Series.HeatMapSeries heatMap)
-                return heatMap.Data?.Length ?? 0;
+                return heatMap.Data?.GetLength(0) ?? 0;
             return 0;
         }
 

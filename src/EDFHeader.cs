@@ -23,12 +23,10 @@ namespace Nautilus
             NumberOfBytes = 256;
         }
 
-        public string Version { get; set; } = "0";
         public EDFLocalPatientIdentification PatientIdentification { get; set; }
         public EDFLocalRecordingIdentification RecordingIdentification { get; set; }
         public DateTime StartDateTime { get; set; }
         public int NumberOfBytes { get; set; }
-        public string Reserved { get; set; } = "";
         public int NumberOfDataRecords { get; set; }
         public double DurationOfDataRecordInSeconds { get; set; }
         public int NumberOfSignalsInDataRecord { get; set; }
@@ -38,25 +36,25 @@ namespace Nautilus
         {
             CultureInfo inv = CultureInfo.InvariantCulture;
             StringBuilder sb = new StringBuilder();
-            sb.Append(fixedLength(Version, 8));
+            sb.Append(fixedLength("0", 8));
             sb.Append(fixedLength(PatientIdentification.ToString(), FixedLength_LocalPatientIdentification));
             sb.Append(fixedLength(RecordingIdentification.ToString(), FixedLength_LocalRecordingIdentifiaction));
             sb.Append(fixedLength(StartDateTime.ToString("dd.MM.yy", inv), 8));
             sb.Append(fixedLength(StartDateTime.ToString("HH.mm.ss", inv), 8));
             sb.Append(fixedLength(NumberOfBytes.ToString(inv), 8));
-            sb.Append(fixedLength(Reserved, 44));
+            sb.Append(fixedLength("", 44));
             sb.Append(fixedLength(NumberOfDataRecords.ToString(inv), 8));
             sb.Append(fixedLength(DurationOfDataRecordInSeconds.ToString(inv), 8));
             sb.Append(fixedLength(NumberOfSignalsInDataRecord.ToString(inv), 4));
 
             foreach (EDFSignal s in Signals) sb.Append(fixedLength(s.Label, 16));
-            foreach (EDFSignal s in Signals) sb.Append(fixedLength(s.TransducerType, 80));
+            foreach (EDFSignal s in Signals) sb.Append(fixedLength("", 80));
             foreach (EDFSignal s in Signals) sb.Append(fixedLength(s.PhysicalDimension, 8));
             foreach (EDFSignal s in Signals) sb.Append(fixedLength(s.PhysicalMinimum.ToString(inv), 8));
             foreach (EDFSignal s in Signals) sb.Append(fixedLength(s.PhysicalMaximum.ToString(inv), 8));
             foreach (EDFSignal s in Signals) sb.Append(fixedLength(s.DigitalMinimum.ToString(inv), 8));
             foreach (EDFSignal s in Signals) sb.Append(fixedLength(s.DigitalMaximum.ToString(inv), 8));
-            foreach (EDFSignal s in Signals) sb.Append(fixedLength(s.Prefiltering, 80));
+            foreach (EDFSignal s in Signals) sb.Append(fixedLength("", 80));
             foreach (EDFSignal s in Signals) sb.Append(fixedLength(s.NumberOfSamplesPerDataRecord.ToString(inv), 8));
             foreach (EDFSignal s in Signals) sb.Append(fixedLength("", 32));
 

@@ -9,13 +9,11 @@ namespace Nautilus
     {
         public int IndexNumber { get; set; }
         public string Label { get; set; }
-        public string TransducerType { get; set; }
         public string PhysicalDimension { get; set; }
         public double PhysicalMinimum { get; set; }
         public double PhysicalMaximum { get; set; }
         public int DigitalMinimum { get; set; }
         public int DigitalMaximum { get; set; }
-        public string Prefiltering { get; set; }
         public int NumberOfSamplesPerDataRecord { get; set; }
         public List<ushort> values { get; set; } = new List<ushort>();
     }
