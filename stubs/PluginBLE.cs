@@ -26,12 +26,7 @@ namespace Plugin.BLE.Abstractions
     {
         public ConnectParameters(bool autoConnect, bool forceBleTransport)
         {
-            AutoConnect = autoConnect;
-            ForceBleTransport = forceBleTransport;
         }
-
-        public bool AutoConnect { get; }
-        public bool ForceBleTransport { get; }
     }
 }
 
