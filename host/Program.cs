@@ -282,7 +282,7 @@ namespace Nautilus.Host
                     items.Add(new Item { Text = indent + $"canvas: {canvas.Width:0}x{canvas.Height:0}", Canvas = canvas });
                     return;
                 case PlotView plot:
-                    string series = plot.Model == null ? "" : string.Join(", ", plot.Model.Series.Select(s => (s.Title ?? s.GetType().Name) + " " + Points(s) + " points"));
+                    string series = plot.Model == null ? "" : string.Join(", ", plot.Model.Series.Select(s => (s.Title ?? s.GetType().Name) + " " + Points(s) + " points" + Values(s)));
                     items.Add(new Item { Text = indent + "plot: " + plot.Model?.Title + " [" + series + "]" });
                     return;
                 case ListView list:
@@ -312,6 +312,14 @@ namespace Nautilus.Host
             if (series is OxyPlot.Series.HeatMapSeries heatMap)
                 return heatMap.Data?.GetLength(0) ?? 0;
             return 0;
+        }
+
+        /// <summary>A heat map's cells along X (its first row), as a user reads the strip's colours.</summary>
+        static string Values(OxyPlot.Series.Series series)
+        {
+            if (!(series is OxyPlot.Series.HeatMapSeries heatMap) || heatMap.Data == null)
+                return "";
+            return ": " + string.Join(" ", Enumerable.Range(0, heatMap.Data.GetLength(0)).Select(i => heatMap.Data[i, 0].ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
 
         static void Save(SKCanvasView canvas, string file)
