@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using System.Threading.Tasks;
 using PCLStorage;
 using Xamarin.Forms;
 
@@ -17,7 +16,7 @@ namespace Nautilus
         const string SEPARATOR = ";";
         const string HEADER = "user;time;sbp;dbp;hr";
 
-        public async Task writeFile(List<CSVData> data)
+        public async void writeFile(List<CSVData> data)
         {
             IFolder rootFolder = await FileSystem.Current.GetFolderFromPathAsync(DependencyService.Get<IFileHelper>().GetExternalFilePath(""));
             IFile file = await rootFolder.CreateFileAsync("export_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".csv", CreationCollisionOption.ReplaceExisting);
@@ -29,7 +28,7 @@ namespace Nautilus
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(HEADER).Append("\n");
-            foreach (CSVData row in data ?? new List<CSVData>())
+            foreach (CSVData row in data)
             {
                 sb.Append(escape(row.username)).Append(SEPARATOR);
                 sb.Append(row.timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)).Append(SEPARATOR);

@@ -366,7 +366,7 @@ namespace Nautilus
 
                             UserDialogs.Instance.Toast(AppResources.Info_exporting);
                             data = await App.Database.GetCSVDataAsync();
-                            await file.writeFile(data);
+                            file.writeFile(data);
                             UserDialogs.Instance.Toast(AppResources.Info_exported);
 
                             btnExport.IsEnabled = true;
@@ -389,7 +389,7 @@ namespace Nautilus
                         UserDialogs.Instance.Toast(AppResources.Info_exporting);
                         data = await App.Database.GetCSVDataAsync();
 
-                        await file.writeFile(data);
+                        file.writeFile(data);
                         UserDialogs.Instance.Toast(AppResources.Info_exported);
                         btnExport.IsEnabled = true;
                     });
