@@ -26,7 +26,11 @@ namespace Nautilus
             ToolbarItems.Add(tbi);
 
             deviceListView.ItemsSource = BLEViewModel.DiscoveredDevices;
-            
+        }
+        protected override void OnAppearing()
+        {
+            // Scans when on screen, so the page it replaces stops no scan of this one.
+            base.OnAppearing();
             App.bleViewModel.startScanningForDevices();
         }
         protected override void OnDisappearing()

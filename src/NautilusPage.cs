@@ -412,7 +412,7 @@ namespace Nautilus
 								appVersion, appVersionNumber
 							},
 							Orientation = StackOrientation.Horizontal
-						}, bw2,label3,
+						}, new StackLayout { Children = { fwVersion, fwVersionNumber }, Orientation = StackOrientation.Horizontal }, bw2,label3,
 					},
 
 					Margin = new Thickness(10, 10)

@@ -162,8 +162,10 @@ namespace Plugin.BLE
                 isScanning = true;
             }
             // Advertisements arrive on the radio's thread, not the caller's.
-            _ = Task.Run(() =>
+            _ = Task.Run(async () =>
             {
+                // As on a radio, the first advertisement comes a moment after the scan starts.
+                await Task.Delay(20).ConfigureAwait(false);
                 foreach (var device in inRange)
                 {
                     if (cts.IsCancellationRequested)
@@ -235,7 +237,6 @@ namespace Plugin.BLE
         {
             if (!device.Disconnect())
                 return;
-            DeviceDisconnected?.Invoke(this, new DeviceEventArgs { Device = device });
             DeviceConnectionLost?.Invoke(this, new DeviceEventArgs { Device = device });
         }
     }
