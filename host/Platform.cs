@@ -45,7 +45,12 @@ namespace Nautilus.Host
             }
         }
 
-        public static void Stop() => queue.CompleteAdding();
+        /// <summary>Ends the host, as the phone ends the app.</summary>
+        public static void Stop()
+        {
+            Console.Out.Flush();
+            Environment.Exit(0);
+        }
 
         /// <summary>Waits until what is queued now, and what that queues in turn, has run.</summary>
         public static void WaitIdle()

@@ -56,7 +56,6 @@ namespace Nautilus.Host
             });
             new Thread(ReadCommands) { IsBackground = true }.Start();
             MainThread.Run();
-            Environment.Exit(0);
         }
 
         static void ReadCommands()
