@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using System.IO.Compression;
+using SkiaSharp;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -131,48 +131,17 @@ namespace Nautilus.Tests
             run.Run("tap 7\nwait 3\n" + string.Concat(names.Select((n, i) => $"save {items[i]} {png(n)}\n")));
 
             // trace in the band between the padding lines, across nearly the whole width (the sweep blanks 15 px)
-            byte[][] ecg = Png(png("ecg")), pulse = Png(png("pulse"));
-            int traced(byte[][] rows, int c) => Enumerable.Range(0, 360).Count(x => Enumerable.Range(41, 46).Any(y => rows[y][4 * x + c] > 200 && rows[y][4 * x + (c + 1) % 3] < 100 && rows[y][4 * x + (c + 2) % 3] < 100));
-            Assert.InRange(traced(ecg, 0), 330, 360);
-            Assert.InRange(traced(pulse, 2), 330, 360);
+            SKBitmap ecg = SKBitmap.Decode(png("ecg")), pulse = SKBitmap.Decode(png("pulse"));
+            int traced(SKBitmap bitmap, Func<SKColor, bool> colour) => Enumerable.Range(0, 360).Count(x => Enumerable.Range(41, 46).Any(y => colour(bitmap.GetPixel(x, y))));
+            Assert.InRange(traced(ecg, p => p.Red > 200 && p.Green < 100 && p.Blue < 100), 330, 360);
+            Assert.InRange(traced(pulse, p => p.Blue > 200 && p.Red < 100 && p.Green < 100), 330, 360);
 
-            double marker(string name) { byte[] row = Png(png(name))[7]; return row.Select((v, i) => (v, i)).Where(p => p.i % 4 == 0 && p.v + row[p.i + 1] + row[p.i + 2] < 60).Average(p => p.i / 4.0); }
+            double marker(string name) { SKBitmap bitmap = SKBitmap.Decode(png(name)); return Enumerable.Range(0, bitmap.Width).Where(x => { SKColor p = bitmap.GetPixel(x, 7); return p.Red + p.Green + p.Blue < 60; }).Average(); }
             // VT and SDNN of 100 keep their averages at 100 of 200: mid-scale; AE and PWV at the top climb from their seeds
             Assert.InRange(marker("vt"), 77, 80);
             Assert.InRange(marker("sdnn"), 77, 80);
             Assert.InRange(marker("ae"), 90, 157);
             Assert.InRange(marker("pwv"), 90, 157);
-        }
-
-        /// <summary>The rows of an 8-bit RGBA PNG as saved by the host, 4 bytes a pixel.</summary>
-        static byte[][] Png(string file)
-        {
-            byte[] data = File.ReadAllBytes(file);
-            int be(int i) => data[i] << 24 | data[i + 1] << 16 | data[i + 2] << 8 | data[i + 3];
-            int width = be(16), height = be(20);
-            var idat = new MemoryStream();
-            for (int i = 8; i < data.Length; i += 12 + be(i))
-                if (Encoding.ASCII.GetString(data, i + 4, 4) == "IDAT")
-                    idat.Write(data, i + 8, be(i));
-            idat.Position = 0;
-            var raw = new MemoryStream();
-            new ZLibStream(idat, CompressionMode.Decompress).CopyTo(raw);
-            byte[] bytes = raw.ToArray();
-            var rows = new byte[height][];
-            byte[] prev = new byte[width * 4];
-            for (int y = 0; y < height; y++)
-            {
-                int filter = bytes[y * (width * 4 + 1)];
-                byte[] row = bytes.Skip(y * (width * 4 + 1) + 1).Take(width * 4).ToArray();
-                for (int x = 0; x < row.Length; x++)
-                {
-                    int a = x >= 4 ? row[x - 4] : 0, b = prev[x], c = x >= 4 ? prev[x - 4] : 0, p = a + b - c;
-                    int paeth = Math.Abs(p - a) <= Math.Abs(p - b) && Math.Abs(p - a) <= Math.Abs(p - c) ? a : Math.Abs(p - b) <= Math.Abs(p - c) ? b : c;
-                    row[x] += (byte)(filter == 1 ? a : filter == 2 ? b : filter == 3 ? (a + b) / 2 : filter == 4 ? paeth : 0);
-                }
-                rows[y] = prev = row;
-            }
-            return rows;
         }
     }
 }
