@@ -24,7 +24,7 @@ namespace Nautilus.Tests
 
         public string Run(string commands)
         {
-            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             string root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "Nautilus.sln")))
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
