@@ -92,12 +92,12 @@ namespace Nautilus.Tests
         public void TwoPointKeepsAFailingPressureAndComputesTheOther()
         {
             var run = new HostRun { Devices = "Nautilus A" };
-            // Medians: 112/76 at once, 60/40 (fails BPValidator) after 6 s, 140/96 after 12 s.
-            run.Stream(Ecg(0, 5).Concat(Health(112, 76, 1000)).Concat(Ecg(5, 300)).Concat(Health(60, 40, 30000))
-                .Concat(Ecg(305, 300)).Concat(Health(140, 96, 60000)).Concat(Ecg(605, 5)).ToArray());
+            // Medians: 112/76 at once, 60/40 (fails BPValidator) after 10 s, 140/96 after 20 s.
+            run.Stream(Ecg(0, 5).Concat(Health(112, 76, 1000)).Concat(Ecg(5, 500)).Concat(Health(60, 40, 30000))
+                .Concat(Ecg(505, 500)).Concat(Health(140, 96, 60000)).Concat(Ecg(1005, 5)).ToArray());
             string output = run.Run(ConnectThenUser + "menu 6\n" + SinglePoint +
-                "menu 2\ntap 3\ntap 16\ntap 5\ntap 12\ntap 12\nwait 5\ntap 12\ntype 9 150\ntype 11 90\ntap 12\nwait 0.5\n" +
-                "tap 5\ntap 12\ntap 12\nwait 5\ntap 12\ntype 9 180\ntype 11 90\ntap 12\nwait 0.5\nback\ntap 4\nyes\nwait 1");
+                "menu 2\ntap 3\ntap 16\ntap 5\ntap 12\ntap 12\nwait 7\ntap 12\ntype 9 150\ntype 11 90\ntap 12\nwait 0.5\n" +
+                "tap 5\ntap 12\ntap 12\nwait 7\ntap 12\ntype 9 180\ntype 11 90\ntap 12\nwait 0.5\nback\ntap 4\nyes\nwait 1");
 
             Assert.Contains(SinglePointSent, output);
             // SBP: gain (180 − 120) / (140 − 8 − 112) = 3 fails, keeps offset 8, gain 1;

@@ -15,7 +15,7 @@ namespace Nautilus.Tests
         static string After(string output, string marker) => output.Substring(output.IndexOf(marker));
 
         [Fact]
-        public void Job10_ListsUsersAndSearchSelectsOnlyAStoredName()
+        public void ListsUsersAndSearchSelectsOnlyAStoredName()
         {
             var run = new HostRun();
             string output = run.Run(AddAliceAndBob + "show\ntype 1 Nobody\nshow\ntype 1 Bob\nwait 1\nshow");
@@ -30,7 +30,7 @@ namespace Nautilus.Tests
         }
 
         [Fact]
-        public void Job11_SelectingARowMakesTheUserCurrentSendsThemAndIsRememberedAtTheNextStart()
+        public void SelectingARowMakesTheUserCurrentSendsThemAndIsRememberedAtTheNextStart()
         {
             var run = new HostRun { Devices = "Nautilus A" };
             string output = run.Run("wait 1\ntap 4\nwait 1\n" + AddAliceAndBob + "tap 6\nwait 1\nshow");
@@ -45,7 +45,7 @@ namespace Nautilus.Tests
         }
 
         [Fact]
-        public void Job12_FormEstimatesValidatesSavesEditsAndAsksBeforeDiscarding()
+        public void FormEstimatesValidatesSavesEditsAndAsksBeforeDiscarding()
         {
             var run = new HostRun();
             string output = run.Run("menu 4\ntap 2\nshow\ntype 10 50\ntype 6 180\ntype 2\ntype 4 0\ntap 18\nyes\nshow\n"
@@ -73,7 +73,7 @@ namespace Nautilus.Tests
         }
 
         [Fact]
-        public void Job13_DeleteRemovesTheUserAndTheirMeasurementsFromListAndForm()
+        public void DeleteRemovesTheUserAndTheirMeasurementsFromListAndForm()
         {
             var run = new HostRun();
             run.Run("menu 7\ntap 8\n" + AddAliceAndBob + "tap 2");
