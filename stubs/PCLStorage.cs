@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace PCLStorage
 {
-    public enum CreationCollisionOption { GenerateUniqueName, ReplaceExisting, FailIfExists, OpenIfExists }
+    public enum CreationCollisionOption { ReplaceExisting, OpenIfExists }
     public enum FileAccess { Read, ReadAndWrite }
 
     public interface IFileSystem
@@ -53,7 +53,7 @@ namespace PCLStorage
 
         public Task<IFolder> CreateFolderAsync(string desiredName, CreationCollisionOption option)
         {
-            string target = Target(desiredName, option);
+            string target = Path.Combine(path, desiredName);
             if (option == CreationCollisionOption.ReplaceExisting && Directory.Exists(target))
                 Directory.Delete(target, true);
             Directory.CreateDirectory(target);
@@ -62,28 +62,10 @@ namespace PCLStorage
 
         public Task<IFile> CreateFileAsync(string desiredName, CreationCollisionOption option)
         {
-            string target = Target(desiredName, option);
+            string target = Path.Combine(path, desiredName);
             if (option == CreationCollisionOption.ReplaceExisting || !File.Exists(target))
                 File.Create(target).Dispose();
             return Task.FromResult<IFile>(new LocalFile(target));
-        }
-
-        // The path to create or open for the name, following the collision option.
-        string Target(string name, CreationCollisionOption option)
-        {
-            string target = Path.Combine(path, name);
-            if (!File.Exists(target) && !Directory.Exists(target))
-                return target;
-            if (option == CreationCollisionOption.FailIfExists)
-                throw new IOException("Already exists: " + target);
-            if (option != CreationCollisionOption.GenerateUniqueName)
-                return target;
-            for (int i = 2; ; i++)
-            {
-                string candidate = Path.Combine(path, Path.GetFileNameWithoutExtension(name) + " (" + i + ")" + Path.GetExtension(name));
-                if (!File.Exists(candidate) && !Directory.Exists(candidate))
-                    return candidate;
-            }
         }
     }
 

@@ -18,9 +18,9 @@ using Plugin.BLE.Abstractions.Exceptions;
 
 namespace Plugin.BLE.Abstractions
 {
-    public enum DeviceState { Disconnected, Connecting, Connected, Limited }
-    public enum ConnectionInterval { Normal, High, Low }
-    public enum CharacteristicWriteType { Default, WithResponse, WithoutResponse }
+    public enum DeviceState { Disconnected, Connected, Limited }
+    public enum ConnectionInterval { Normal, High }
+    public enum CharacteristicWriteType { Default, WithoutResponse }
 
     public class ConnectParameters
     {
@@ -32,8 +32,8 @@ namespace Plugin.BLE.Abstractions
 
 namespace Plugin.BLE.Abstractions.Contracts
 {
-    public enum BluetoothState { Unknown, Unavailable, Unauthorized, TurningOn, On, TurningOff, Off }
-    public enum ScanMode { Passive, LowPower, Balanced, LowLatency }
+    public enum BluetoothState { Off, On }
+    public enum ScanMode { Balanced, LowLatency }
 
     public interface IBluetoothLE
     {

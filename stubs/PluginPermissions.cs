@@ -7,8 +7,8 @@ using Plugin.Permissions.Abstractions;
 
 namespace Plugin.Permissions.Abstractions
 {
-    public enum Permission { Unknown, Calendar, Camera, Contacts, Location, Microphone, Phone, Photos, Sensors, Sms, Storage }
-    public enum PermissionStatus { Denied, Disabled, Granted, Restricted, Unknown }
+    public enum Permission { Location, Storage }
+    public enum PermissionStatus { Denied, Granted }
 
     public interface IPermissions
     {
