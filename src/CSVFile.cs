@@ -30,26 +30,13 @@ namespace Nautilus
             sb.Append(HEADER).Append("\n");
             foreach (CSVData row in data)
             {
-                sb.Append(escape(row.username)).Append(SEPARATOR);
+                sb.Append(row.username).Append(SEPARATOR);
                 sb.Append(row.timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)).Append(SEPARATOR);
                 sb.Append(row.sbp.ToString(CultureInfo.InvariantCulture)).Append(SEPARATOR);
                 sb.Append(row.dbp.ToString(CultureInfo.InvariantCulture)).Append(SEPARATOR);
                 sb.Append(row.hr.ToString(CultureInfo.InvariantCulture)).Append("\n");
             }
             return sb.ToString();
-        }
-
-        /// <summary>
-        /// A name holding the separator, a quote or a line break is quoted, with quotes doubled.
-        /// </summary>
-        static string escape(string value)
-        {
-            value = value ?? "";
-            if (value.Contains(SEPARATOR) || value.Contains("\"") || value.Contains("\n") || value.Contains("\r"))
-            {
-                return "\"" + value.Replace("\"", "\"\"") + "\"";
-            }
-            return value;
         }
     }
 }

@@ -113,17 +113,7 @@ namespace Nautilus
         /// </summary>
         public void receivePacket(byte[] packet)
         {
-            if (packet == null || packet.Length == 0)
-                return;
-
             countBytes(packet.Length);
-
-            if (packet.Length < PACKET_LENGTH)
-            {
-                byte[] full = new byte[PACKET_LENGTH];
-                Array.Copy(packet, full, packet.Length);
-                packet = full;
-            }
 
             int id = packet[0];
             if (id == ID_ECG_PULSE)
@@ -182,26 +172,21 @@ namespace Nautilus
                 pulse4 = getUInt16(packet, 18)
             };
 
-            lock (ecg)
-            {
-                ecg.Add(args.ecg1);
-                ecg.Add(args.ecg2);
-                ecg.Add(args.ecg3);
-                ecg.Add(args.ecg4);
-                if (ecg.Count > maxEcgCount)
-                    ecg.RemoveRange(0, ecg.Count - maxEcgCount);
-            }
-            lock (pulse)
-            {
-                pulse.Add(args.pulse1);
-                pulse.Add(args.pulse2);
-                pulse.Add(args.pulse3);
-                pulse.Add(args.pulse4);
-                if (pulse.Count > maxPulseCount)
-                    pulse.RemoveRange(0, pulse.Count - maxPulseCount);
-            }
+            append(ecg, maxEcgCount, args.ecg1, args.ecg2, args.ecg3, args.ecg4);
+            append(pulse, maxPulseCount, args.pulse1, args.pulse2, args.pulse3, args.pulse4);
 
             EcgPulseUpdated?.Invoke(this, args);
+        }
+
+        /// <summary>Adds the samples, dropping the oldest beyond max.</summary>
+        private static void append(List<ushort> list, int max, params ushort[] samples)
+        {
+            lock (list)
+            {
+                list.AddRange(samples);
+                if (list.Count > max)
+                    list.RemoveRange(0, list.Count - max);
+            }
         }
 
         private void receiveHealthParams(byte[] packet)

@@ -20,15 +20,12 @@ namespace Nautilus.Tests
         const string Neutral = Anna + "00 00 00 00 00 00 80 3f 00 00 80 3f";
         const string SinglePointSent = Anna + "08 00 04 00 00 00 80 3f 00 00 80 3f";
 
-        // A 20-byte packet (the app takes no other length), zero-padded.
-        static string Hex(params int[] bytes) => string.Join(" ", bytes.Concat(new int[20 - bytes.Length]).Select(b => (b & 0xFF).ToString("x2")));
-
         // ECG/pulse packets (one every 20 ms), numbered on from `first`; they only let time pass.
-        static IEnumerable<string> Ecg(int first, int count) => Enumerable.Range(first, count).Select(i => Hex(1, i, i >> 8, i >> 16));
+        static IEnumerable<string> Ecg(int first, int count) => Enumerable.Range(first, count).Select(i => HostRun.Packet(1, i, i >> 8, i >> 16));
 
         // Five health-parameter packets, their rTime a second apart from t ms.
         static IEnumerable<string> Health(int sbp, int dbp, int t) =>
-            Enumerable.Range(0, 5).Select(i => t + 1000 * i).Select(r => Hex(2, sbp, dbp, 70, 50, r, r >> 8, r >> 16));
+            Enumerable.Range(0, 5).Select(i => t + 1000 * i).Select(r => HostRun.Packet(2, sbp, dbp, 70, 50, r, r >> 8, r >> 16));
 
         static int Count(string output, string text) => Regex.Matches(output, Regex.Escape(text)).Count;
 

@@ -32,7 +32,7 @@ namespace Nautilus.Tests
 
         /// <summary>ECG/pulse packets, one each 20 ms, to hold back what follows.</summary>
         static string[] Pause(int packets) =>
-            Enumerable.Range(1, packets).Select(i => $"01 {i & 255:x2} {i >> 8:x2} 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00").ToArray();
+            Enumerable.Range(1, packets).Select(i => HostRun.Packet(1, i, i >> 8)).ToArray();
 
         static string Strip(string output, string title) => Regex.Matches(output, "plot: " + title + @" \[HeatMapSeries 31 points: ([^\]]*)\]").Last().Groups[1].Value;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace Nautilus.Tests
 {
@@ -21,6 +22,10 @@ namespace Nautilus.Tests
             File.WriteAllLines(Packets, lines);
             return this;
         }
+
+        /// <summary>A 20-byte packet as a line of the packet file: the bytes given, then zeros.</summary>
+        public static string Packet(params int[] bytes) =>
+            string.Join(" ", bytes.Concat(new int[Math.Max(0, 20 - bytes.Length)]).Select(b => (b & 0xFF).ToString("x2")));
 
         public string Run(string commands)
         {

@@ -15,20 +15,18 @@ namespace Nautilus.Tests
         const string AddUser = "menu 4\ntap 2\ntap 18\ntap 2\n";   // default user, saved and selected
         const string ConnectB = "menu 5\ntap 7\n";
 
-        static string Hex(params int[] bytes) => string.Join(" ", bytes.Concat(new int[20]).Take(Math.Max(20, bytes.Length)).Select(b => b.ToString("x2")));
-
         static int[] U16(int v) => new[] { v & 0xFF, v >> 8 };
 
         static string Hp(int sbp, int dbp, int hr, int vt, int sdnn = 50, int ae = 1000, int pwv = 800, int rTime = 1000) =>
-            Hex(new[] { 2, sbp, dbp, hr, 50 }.Concat(U16(rTime)).Concat(U16(0)).Concat(U16(vt)).Concat(U16(sdnn)).Concat(U16(ae)).Concat(U16(pwv)).ToArray());
+            HostRun.Packet(new[] { 2, sbp, dbp, hr, 50 }.Concat(U16(rTime)).Concat(U16(0)).Concat(U16(vt)).Concat(U16(sdnn)).Concat(U16(ae)).Concat(U16(pwv)).ToArray());
 
         // index i: four ECG samples around 6209 (the painter's zero line), four pulse samples around 6000
-        static string Ecg(int i) => Hex(new[] { 1, i & 0xFF, i >> 8, 0 }
+        static string Ecg(int i) => HostRun.Packet(new[] { 1, i & 0xFF, i >> 8, 0 }
             .Concat(Enumerable.Range(4 * i, 4).SelectMany(n => U16(6209 + (int)(150 * Math.Sin(n / 16.0)))))
             .Concat(Enumerable.Range(4 * i, 4).SelectMany(n => U16(6000 + (int)(450 * Math.Sin(n / 32.0))))).ToArray());
 
         // A repeated line is dropped by the app, so repeats of one status packet let time pass.
-        static string[] Pause(int packets) => Enumerable.Repeat(Hex(3), packets).ToArray();
+        static string[] Pause(int packets) => Enumerable.Repeat(HostRun.Packet(3), packets).ToArray();
 
         static string[] Labels(string output, string page) =>
             output.Substring(output.LastIndexOf("== " + page)).Split('\n').Skip(6).Take(3).Select(l => l.Substring(10).Trim()).ToArray();
@@ -91,7 +89,7 @@ namespace Nautilus.Tests
         {
             var run = new HostRun { Devices = Devices };
             string hp2 = Hp(125, 82, 71, 100, rTime: 2000);
-            run.Stream(new[] { Hex(0x10, 1), Hex(new[] { 3, 200, 0, 4, 0, 0, 0, 90, 0, 0, 0, 0, 60 }.Concat(U16(263)).ToArray()), Hp(120, 80, 70, 100), Ecg(0), hp2, hp2 }
+            run.Stream(new[] { HostRun.Packet(0x10, 1), HostRun.Packet(new[] { 3, 200, 0, 4, 0, 0, 0, 90, 0, 0, 0, 0, 60 }.Concat(U16(263)).ToArray()), Hp(120, 80, 70, 100), Ecg(0), hp2, hp2 }
                 .Concat(Enumerable.Range(1, 150).Select(Ecg)).Append("lost").ToArray());
 
             string output = run.Run(AddUser + ConnectB + "menu 7\nwait 1.5\nshow\nmenu 9\nshow\nmenu 3\nshow\nwait 2");

@@ -17,8 +17,6 @@ namespace Nautilus.Tests
         // At a start without a stored device: connect the module, then open the recording page.
         const string Connect = "tap 4\nwait 1\nmenu 2\n";
 
-        static string Hex(params int[] bytes) => string.Join(" ", bytes.Select(b => (b & 255).ToString("x2")));
-
         static int Sample(int index, int k) => (index * 4 + k) % 1000;
 
         static string EcgPulse(int index)
@@ -28,16 +26,16 @@ namespace Nautilus.Tests
                 bytes.AddRange(new[] { 6000 + Sample(index, k), (6000 + Sample(index, k)) >> 8 });
             for (int k = 0; k < 4; k++)
                 bytes.AddRange(new[] { 5500 + 2 * Sample(index, k), (5500 + 2 * Sample(index, k)) >> 8 });
-            return Hex(bytes.ToArray());
+            return HostRun.Packet(bytes.ToArray());
         }
 
         static string Health(int sbp, int dbp, int hr, int rTime) =>
-            Hex(2, sbp, dbp, hr, 30, rTime, rTime >> 8, rTime >> 16, rTime >> 24, 100, 0, 50, 0, 80, 0, 70, 0, 0, 0, 0);
+            HostRun.Packet(2, sbp, dbp, hr, 30, rTime, rTime >> 8, rTime >> 16, rTime >> 24, 100, 0, 50, 0, 80, 0, 70, 0, 0, 0, 0);
 
         /// <summary>Start confirmed, then ECG/pulse packets 1000, 1001, … each followed by what `after` gives for it.</summary>
         static string[] Stream(int count, Func<int, IEnumerable<string>> after)
         {
-            var lines = new List<string> { Hex(0x10, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0) };
+            var lines = new List<string> { HostRun.Packet(0x10, 1) };
             for (int index = 1000; index < 1000 + count; index++)
             {
                 lines.Add(EcgPulse(index));
