@@ -86,11 +86,6 @@ namespace Nautilus
                 new SKColor(255, 255, 0),
                 new SKColor(255, 0, 0)
             };
-            // The handlers are attached once, here, and detached in OnDisappearing. Returning to
-            // the page through OnAppearing does not re-attach them.
-            App.bleViewModel.nautilusCom.EcgPulseUpdated += EcgPulseUpdated;
-            App.bleViewModel.nautilusCom.HealthParamsUpdated += HealthParamsUpdated;
-
             // start timer
             Device.StartTimer(TimeSpan.FromMilliseconds(2168.9655172413795), OnTimerTick);
 
@@ -445,6 +440,10 @@ namespace Nautilus
         protected override void OnAppearing()
         {
             base.OnAppearing();
+
+            // The handlers are attached on every appearance and detached in OnDisappearing.
+            App.bleViewModel.nautilusCom.EcgPulseUpdated += EcgPulseUpdated;
+            App.bleViewModel.nautilusCom.HealthParamsUpdated += HealthParamsUpdated;
 
             // force rerendering of text in labels (sometimes android doesnt)
             var tmp_sys = lblSysVal.Text;

@@ -321,7 +321,21 @@ namespace Nautilus
             var user = (User)BindingContext;
             if (await DisplayAlert(AppResources.Warning, AppResources.Warning_deleteUser, AppResources.yes, AppResources.no))
             {
+                // a deleted current user is deselected and not remembered, as the list's delete does
+                if (App.bleViewModel.currentUser != null && user.ID == App.bleViewModel.currentUser.ID)
+                {
+                    App.bleViewModel.currentUser = null;
+                    Settings.LastUser = -1;
+                }
+
                 await App.Database.DeleteUserAsync(user);
+
+                // the empty profile overwrites the one on the device
+                if (App.bleViewModel.IsConnected)
+                {
+                    App.bleViewModel.nautilusCom.setUserData(new User("").toUserData_t());
+                    await Task.Delay(100); // pause between device commands
+                }
 
                 await Navigation.PopToRootAsync();
             }

@@ -54,11 +54,6 @@ namespace Nautilus
             calibrationItem.Clicked += BtnCalibration_Clicked;
             ToolbarItems.Add(calibrationItem);
 
-            // The page redraws and updates labels whenever the sensor communication raises these
-            // events.
-            bleViewModel.nautilusCom.EcgPulseUpdated += EcgPulseUpdated;
-            bleViewModel.nautilusCom.HealthParamsUpdated += HealthParamsUpdated;
-
             BindingContext = App.dataModel;
 
             Thickness thickness = new Thickness(20, 0, 20, 0);
@@ -280,6 +275,12 @@ namespace Nautilus
         protected override void OnAppearing()
         {
             base.OnAppearing();
+
+            // The page redraws and updates labels whenever the sensor communication raises these
+            // events.
+            IBleViewModel bleViewModel = App.bleViewModel;
+            bleViewModel.nautilusCom.EcgPulseUpdated += EcgPulseUpdated;
+            bleViewModel.nautilusCom.HealthParamsUpdated += HealthParamsUpdated;
 
             // Runs on every appearance, so title, signals and labels reflect the current user and
             // connection after returning from another page.

@@ -149,18 +149,24 @@ namespace Nautilus.Tests
         [Fact]
         public void LiveViewShowsHeartRateBpValidityAndSignals()
         {
-            var run = new HostRun { Devices = "Nautilus A" }.Stream(Stream(300, i =>
-                i % 25 == 0 && i >= 1050 && i <= 1200 ? new[] { Health(120, 80, 72, i * 20) } : i == 1260 ? new[] { Health(0, 80, 250, i * 20) } : new string[0]));
+            var run = new HostRun { Devices = "Nautilus A" }.Stream(Stream(700, i =>
+                i % 25 == 0 && i >= 1050 && i <= 1200 ? new[] { Health(120, 80, 72, i * 20) } : i == 1260 ? new[] { Health(0, 80, 250, i * 20) }
+                : i % 25 == 0 && i >= 1400 ? new[] { Health(118, 78, 66, i * 20) } : new string[0]));
             Assert.StartsWith("\"Recording\" View | no user\n", Shows(run.Run("menu 2\nshow\n" + NewUser))[0]);
 
             string png = Path.Combine(run.DataHome, "canvas");
-            string output = run.Run(Connect + $"wait 1.5\nshow\nsave 1 {png}1.png\nsave 2 {png}2.png\nwait 3\nshow\nsave 1 {png}3.png\nsave 2 {png}4.png\n");
+            // then to the calibration page and back: the live view goes on
+            string output = run.Run(Connect + $"wait 1.5\nshow\nsave 1 {png}1.png\nsave 2 {png}2.png\nwait 3\nshow\nsave 1 {png}3.png\nsave 2 {png}4.png\n"
+                + $"tap 16\nwait 0.5\nback\nwait 3\nshow\nsave 1 {png}5.png\nwait 0.5\nsave 1 {png}6.png\n");
             string[] shows = Shows(output);
             Assert.StartsWith("\"Recording\" View | Anna\n", shows[0]);
             Assert.Matches(@"label: SBP - PP \(mmHg\) is valid.\n *\d+ label: 72\n", shows[0]);
             Assert.Matches(@"label: SBP \(mmHg\) is invalid.\n *\d+ label: 72\n", shows[1]);
             Assert.NotEqual(File.ReadAllBytes(png + "1.png"), File.ReadAllBytes(png + "3.png"));
             Assert.NotEqual(File.ReadAllBytes(png + "2.png"), File.ReadAllBytes(png + "4.png"));
+            Assert.StartsWith("\"Recording\" View | Anna\n", shows[2]);
+            Assert.Matches(@"label: HR\n(.*\n)*? *\d+ label: 66\n", shows[2]);
+            Assert.NotEqual(File.ReadAllBytes(png + "5.png"), File.ReadAllBytes(png + "6.png"));
         }
 
         [Fact]

@@ -81,7 +81,7 @@ namespace Nautilus.Tests
             run.Stream("02 78 50 3c 00 e8 03 00 00 00 00 00 00 00 00 00 00 00 00 00", "02 7a 52 3d 00 d0 07 00 00 00 00 00 00 00 00 00 00 00 00 00");
             string output = run.Run("wait 1\ntap 4\nwait 1\nmenu 7\ntap 15\nwait 1\n"
                 + "menu 4\ntap 5\nno\nshow\ntap 5\nyes\nwait 1\nshow\nmenu 7\ntap 15\nwait 1\nmenu 1\nshow\n"
-                + "menu 4\ntap 4\ntap 19\nyes\nshow");
+                + "menu 4\ntap 2\nwait 1\nmenu 4\ntap 4\ntap 19\nyes\nwait 1\nshow\nmenu 1\nshow");
 
             string[] exports = Directory.GetFiles(run.External, "export_*.csv").OrderBy(f => f).ToArray();
             Assert.Equal(2, exports.Length);
@@ -94,8 +94,11 @@ namespace Nautilus.Tests
             Assert.Contains("== \"User\" View\n 1 search: ()\n 2 row: Bob\n 3   label: Bob\n 4   button: ic_action_edit.png\n 5   button: ic_action_delete.png\n 6 toolbar: Add user", output);
             Assert.Contains("== \"Measurement\" View | no user", output);
             Assert.Contains("lastuser=-1", File.ReadAllText(Path.Combine(run.DataHome, "Nautilus", "settings.txt")));
-            // from the form
-            Assert.EndsWith("== \"User\" View\n 1 search: ()\n 2 toolbar: Add user\n", output);
+            // from the form, Bob being current: he is deselected and the empty profile is sent
+            string form = Last(output, "[alert] Warning");
+            Assert.Contains("[ble] written 11 00 29 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00", form);
+            Assert.Contains("== \"User\" View\n 1 search: ()\n 2 toolbar: Add user\n", form);
+            Assert.Contains("== \"Measurement\" View | no user", form);
         }
 
         [Fact]
