@@ -243,13 +243,10 @@ namespace Nautilus.Host
             {
                 case Label label:
                     var tap = label.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
-                    items.Add(new Item { Text = indent + "label: " + (label.Text ?? label.FormattedText?.ToString()), Tap = tap == null ? (Action)null : () => tap.SendTapped(label) });
+                    items.Add(new Item { Text = indent + "label: " + label.Text, Tap = tap == null ? (Action)null : () => tap.SendTapped(label) });
                     return;
                 case Button button:
                     items.Add(new Item { Text = indent + "button: " + (button.Text ?? (button.ImageSource as FileImageSource)?.File), Tap = () => ((IButtonController)button).SendClicked() });
-                    return;
-                case ImageButton imageButton:
-                    items.Add(new Item { Text = indent + "button: " + (imageButton.Source as FileImageSource)?.File, Tap = () => ((IButtonController)imageButton).SendClicked() });
                     return;
                 case Entry entry:
                     items.Add(new Item
@@ -290,7 +287,7 @@ namespace Nautilus.Host
                         Cell cell = list.TemplatedItems[i];
                         int index = i;
                         Enable(cell);
-                        string text = (cell as TextCell)?.Text ?? ((cell as ViewCell)?.View as Layout<View>)?.Children.OfType<Label>().FirstOrDefault()?.Text;
+                        string text = ((cell as ViewCell)?.View as Layout<View>)?.Children.OfType<Label>().FirstOrDefault()?.Text;
                         items.Add(new Item { Text = indent + "row: " + text, Tap = () => list.NotifyRowTapped(index, cell) });
                         if (cell is ViewCell viewCell)
                         {

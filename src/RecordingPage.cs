@@ -48,8 +48,6 @@ namespace Nautilus
 
         public RecordingPage()
         {
-            IBleViewModel bleViewModel = App.bleViewModel;
-
             var calibrationItem = new ToolbarItem { Text = AppResources.calibrate };
             calibrationItem.Clicked += BtnCalibration_Clicked;
             ToolbarItems.Add(calibrationItem);

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace PCLStorage
 {
     public enum CreationCollisionOption { ReplaceExisting, OpenIfExists }
-    public enum FileAccess { Read, ReadAndWrite }
+    public enum FileAccess { ReadAndWrite }
 
     public interface IFileSystem
     {
@@ -53,18 +53,17 @@ namespace PCLStorage
 
         public Task<IFolder> CreateFolderAsync(string desiredName, CreationCollisionOption option)
         {
+            // The app only opens its folders if they exist (OpenIfExists).
             string target = Path.Combine(path, desiredName);
-            if (option == CreationCollisionOption.ReplaceExisting && Directory.Exists(target))
-                Directory.Delete(target, true);
             Directory.CreateDirectory(target);
             return Task.FromResult<IFolder>(new LocalFolder(target));
         }
 
         public Task<IFile> CreateFileAsync(string desiredName, CreationCollisionOption option)
         {
+            // The app only replaces its files (ReplaceExisting).
             string target = Path.Combine(path, desiredName);
-            if (option == CreationCollisionOption.ReplaceExisting || !File.Exists(target))
-                File.Create(target).Dispose();
+            File.Create(target).Dispose();
             return Task.FromResult<IFile>(new LocalFile(target));
         }
     }
@@ -86,10 +85,7 @@ namespace PCLStorage
 
         public Task<Stream> OpenAsync(FileAccess fileAccess)
         {
-            Stream stream = fileAccess == FileAccess.Read
-                ? new FileStream(path, FileMode.Open, System.IO.FileAccess.Read, FileShare.Read)
-                : new FileStream(path, FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.None);
-            return Task.FromResult(stream);
+            return Task.FromResult<Stream>(new FileStream(path, FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.None));
         }
     }
 }

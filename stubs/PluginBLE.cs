@@ -1,6 +1,6 @@
 // Stand-in for Plugin.BLE: a simulated radio with the measuring module as its device.
 // BLE_STANDIN_DEVICES names the devices in range (separated by ';'); BLE_STANDIN_PACKETS names a file
-// whose packets (one a line in hex, '#' comments, 'lost' drops the link) the module sends after
+// whose packets (one a line in hex, 'lost' drops the link) the module sends after
 // StartUpdatesAsync, one every 20 ms.
 using System;
 using System.Collections.Generic;
@@ -415,7 +415,7 @@ namespace Plugin.BLE
             }
         }
 
-        // One packet a line in hex (spaces allowed); '#' starts a comment; "lost" becomes null.
+        // One packet a line in hex (spaces allowed); "lost" becomes null.
         static List<byte[]> ReadPackets()
         {
             var packets = new List<byte[]>();
@@ -424,8 +424,7 @@ namespace Plugin.BLE
                 return packets;
             foreach (string raw in File.ReadAllLines(path))
             {
-                int comment = raw.IndexOf('#');
-                string line = (comment >= 0 ? raw.Substring(0, comment) : raw).Trim();
+                string line = raw.Trim();
                 if (line.Length == 0)
                     continue;
                 if (line.Equals("lost", StringComparison.OrdinalIgnoreCase))
@@ -434,8 +433,6 @@ namespace Plugin.BLE
                     continue;
                 }
                 string hex = new string(line.Where(c => !char.IsWhiteSpace(c)).ToArray());
-                if (hex.Length % 2 != 0)
-                    throw new FormatException("Odd number of hex digits in packet: " + line);
                 var packet = new byte[hex.Length / 2];
                 for (int i = 0; i < packet.Length; i++)
                     packet[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
