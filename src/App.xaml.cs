@@ -82,7 +82,7 @@ namespace Nautilus
 				// restored.
 				if (bleViewModel.currentUser != null)
 				{
-					loadMeasurements();
+					await loadMeasurements();
 				}
 			}
 	

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using System.Threading.Tasks;
 using PCLStorage;
 using Xamarin.Forms;
 
@@ -16,7 +17,7 @@ namespace Nautilus
         const string SEPARATOR = ";";
         const string HEADER = "user;time;sbp;dbp;hr";
 
-        public async void writeFile(List<CSVData> data)
+        public async Task writeFile(List<CSVData> data)
         {
             IFolder rootFolder = await FileSystem.Current.GetFolderFromPathAsync(DependencyService.Get<IFileHelper>().GetExternalFilePath(""));
             IFile file = await rootFolder.CreateFileAsync("export_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".csv", CreationCollisionOption.ReplaceExisting);

@@ -54,6 +54,9 @@ namespace Nautilus
         Thickness margin = new Thickness(20, 0, 20, 0);
         double width = 0, height = 0;
         bool hp_timedout = true;
+        bool onScreen = true, timerRunning = true;
+        // the newest health params each scale's average has taken in
+        HealthParams_t hp_VT, hp_SDNN, hp_AE, hp_PWV;
         
         public DisplayPage()
         {
@@ -86,7 +89,7 @@ namespace Nautilus
                 new SKColor(255, 255, 0),
                 new SKColor(255, 0, 0)
             };
-            // start timer
+            // start timer; it runs while the page is on screen, and OnAppearing starts it again
             Device.StartTimer(TimeSpan.FromMilliseconds(2168.9655172413795), OnTimerTick);
 
             signalPainter = new SignalPainter();
@@ -406,8 +409,9 @@ namespace Nautilus
             }
             hp_timedout = true;
 
-            // Returning true keeps Device.StartTimer repeating.
-            return true;    // runs infinitely
+            // Returning false, once the page is off screen, ends the timer.
+            timerRunning = onScreen;
+            return onScreen;
         }
 
         async Task tryReconnect()
@@ -440,6 +444,12 @@ namespace Nautilus
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            onScreen = true;
+            if (!timerRunning)
+            {
+                timerRunning = true;
+                Device.StartTimer(TimeSpan.FromMilliseconds(2168.9655172413795), OnTimerTick);
+            }
 
             // The handlers are attached on every appearance and detached in OnDisappearing.
             App.bleViewModel.nautilusCom.EcgPulseUpdated += EcgPulseUpdated;
@@ -460,6 +470,7 @@ namespace Nautilus
 
         protected override void OnDisappearing()
         {
+            onScreen = false;
             App.bleViewModel.nautilusCom.EcgPulseUpdated -= EcgPulseUpdated;
             App.bleViewModel.nautilusCom.HealthParamsUpdated -= HealthParamsUpdated;
             base.OnDisappearing();
@@ -646,11 +657,11 @@ namespace Nautilus
         // event is fired when new healthparams arrive
         public void HealthParamsUpdated(object sender, HealthParamsUpdatedEventArgs args)
         {
-            // Clearing this flag tells the next timer tick that data arrived. The flag is written
-            // from the event's thread and not inside the main-thread block.
-            hp_timedout = false;
+            // Clearing this flag tells the next timer tick that data arrived. It is written on the
+            // main thread, as the timer's check and reset are, so no clear falls between them.
             Device.BeginInvokeOnMainThread(() =>
             {
+                hp_timedout = false;
                 canvas_VT.InvalidateSurface();
                 canvas_SDNN.InvalidateSurface();
                 canvas_PWV.InvalidateSurface();
@@ -831,19 +842,19 @@ namespace Nautilus
                     // (0.8 * 100 = 80). Example: vagalTone 50 gives 50 * 0.2 + 80 = 90.
                     App.bleViewModel.nautilusCom.cumulative_VT = hp.vagalTone * 0.2f + 80;
                 }
-                else if (App.bleViewModel.nautilusCom.healthParams.Count > 1 && hp != null)
+                else if (App.bleViewModel.nautilusCom.healthParams.Count > 1 && hp != null && hp != hp_VT)
                 {
                     // Exponential moving average with weight 0.2 on the newest sample and 0.8 on
                     // the running value. Example: running value 80 and a new vagalTone of 130 give
-                    // 130 * 0.2 + 80 * 0.8 = 90. The result is stored back on nautilusCom, so
-                    // every repaint of this canvas advances the average again, even when no new
-                    // sample has arrived.
+                    // 130 * 0.2 + 80 * 0.8 = 90. The result is stored back on nautilusCom; a
+                    // repaint without a new sample leaves it as it is.
                     App.bleViewModel.nautilusCom.cumulative_VT = hp.vagalTone * 0.2f + App.bleViewModel.nautilusCom.cumulative_VT * 0.8F;
                 }
                 else if (App.bleViewModel.nautilusCom.healthParams.Count == 0)
                 {
                     App.bleViewModel.nautilusCom.cumulative_VT = 0;
                 }
+                hp_VT = hp;
 
                 cumvt = App.bleViewModel.nautilusCom.cumulative_VT;
 
@@ -889,16 +900,17 @@ namespace Nautilus
                     // previous running value were 100. Example: sdnn 40 gives 40 * 0.2 + 80 = 88.
                     App.bleViewModel.nautilusCom.cumulative_SDNN = hp.sdnn * 0.2f + 80;
                 }
-                else if (App.bleViewModel.nautilusCom.healthParams.Count > 1 && hp != null)
+                else if (App.bleViewModel.nautilusCom.healthParams.Count > 1 && hp != null && hp != hp_SDNN)
                 {
                     // The weights are 0.2 on the new sample and 0.8 on the running value, as for
-                    // VT. The stored value advances on every repaint of this canvas.
+                    // VT. The stored value advances once for each new sample.
                     App.bleViewModel.nautilusCom.cumulative_SDNN = hp.sdnn * 0.2f + App.bleViewModel.nautilusCom.cumulative_SDNN * 0.8F;
                 }
                 else if (App.bleViewModel.nautilusCom.healthParams.Count == 0)
                 {
                     App.bleViewModel.nautilusCom.cumulative_SDNN = 0;
                 }
+                hp_SDNN = hp;
 
                 cumsdnn = App.bleViewModel.nautilusCom.cumulative_SDNN;
 
@@ -944,7 +956,7 @@ namespace Nautilus
                     // 4 (0.8 * 4 = 3.2). Example: artElast 1000 gives 200 + 3.2 = 203.2.
                     App.bleViewModel.nautilusCom.cumulative_AE = hp.artElast * 0.2f + 3.2f;
                 }
-                else if (App.bleViewModel.nautilusCom.healthParams.Count > 1 && hp != null)
+                else if (App.bleViewModel.nautilusCom.healthParams.Count > 1 && hp != null && hp != hp_AE)
                 {
                     App.bleViewModel.nautilusCom.cumulative_AE = hp.artElast * 0.2F + App.bleViewModel.nautilusCom.cumulative_AE * 0.8F;
                 }
@@ -952,6 +964,7 @@ namespace Nautilus
                 {
                     App.bleViewModel.nautilusCom.cumulative_AE = 0;
                 }
+                hp_AE = hp;
 
                 cumae = App.bleViewModel.nautilusCom.cumulative_AE;
 
@@ -996,7 +1009,7 @@ namespace Nautilus
                     // gives 160 + 3.2 = 163.2, which then falls under the 300 floor below.
                     App.bleViewModel.nautilusCom.cumulative_PWV = hp.pulseWavVel * 0.2f + 3.2f;
                 }
-                else if (App.bleViewModel.nautilusCom.healthParams.Count > 1 && hp != null)
+                else if (App.bleViewModel.nautilusCom.healthParams.Count > 1 && hp != null && hp != hp_PWV)
                 {
                     App.bleViewModel.nautilusCom.cumulative_PWV = hp.pulseWavVel * 0.2F + App.bleViewModel.nautilusCom.cumulative_PWV * 0.8F;
                 }
@@ -1004,6 +1017,7 @@ namespace Nautilus
                 {
                     App.bleViewModel.nautilusCom.cumulative_PWV = 0;
                 }
+                hp_PWV = hp;
 
                 cumpwv = App.bleViewModel.nautilusCom.cumulative_PWV;
 

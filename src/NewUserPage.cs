@@ -330,8 +330,8 @@ namespace Nautilus
 
                 await App.Database.DeleteUserAsync(user);
 
-                // the empty profile overwrites the one on the device
-                if (App.bleViewModel.IsConnected)
+                // the empty profile overwrites the deleted current user's one on the device
+                if (App.bleViewModel.IsConnected && App.bleViewModel.currentUser == null)
                 {
                     App.bleViewModel.nautilusCom.setUserData(new User("").toUserData_t());
                     await Task.Delay(100); // pause between device commands

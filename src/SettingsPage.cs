@@ -23,6 +23,7 @@ namespace Nautilus
 
         private Label lblConnectionSpeed;
         private Button btnExport;
+        private bool onScreen = true, timerRunning = true;
 
         public SettingsPage()
 		{
@@ -37,8 +38,8 @@ namespace Nautilus
                 Text = "0 kbit/s"
             };
 
-            // Returning true from OnTimerTick keeps this timer running for as long as the app
-            // lives, even after the page is left. Each new SettingsPage starts another timer.
+            // The timer runs while the page is on screen: OnTimerTick ends it once the page is
+            // left, and OnAppearing starts it again.
             Device.StartTimer(TimeSpan.FromMilliseconds(REFRESH_TIME), OnTimerTick);
 
 
@@ -330,7 +331,7 @@ namespace Nautilus
 
         /// <summary>
         /// Asks for storage permission if needed, then reads the CSV rows from the database and
-        /// writes them to a file. Any exception is swallowed, so failures give the user no message.
+        /// writes them to a file. A failure shows an error and leaves the button enabled.
         /// </summary>
         private async void btnExport_Clicked(object sender, EventArgs e)
         {
@@ -364,10 +365,17 @@ namespace Nautilus
                         {
                             btnExport.IsEnabled = false;
 
-                            UserDialogs.Instance.Toast(AppResources.Info_exporting);
-                            data = await App.Database.GetCSVDataAsync();
-                            file.writeFile(data);
-                            UserDialogs.Instance.Toast(AppResources.Info_exported);
+                            try
+                            {
+                                UserDialogs.Instance.Toast(AppResources.Info_exporting);
+                                data = await App.Database.GetCSVDataAsync();
+                                await file.writeFile(data);
+                                UserDialogs.Instance.Toast(AppResources.Info_exported);
+                            }
+                            catch (Exception)
+                            {
+                                UserDialogs.Instance.ShowError(AppResources.Error, 2000);
+                            }
 
                             btnExport.IsEnabled = true;
                         });
@@ -386,18 +394,25 @@ namespace Nautilus
                     {
                         btnExport.IsEnabled = false;
 
-                        UserDialogs.Instance.Toast(AppResources.Info_exporting);
-                        data = await App.Database.GetCSVDataAsync();
+                        try
+                        {
+                            UserDialogs.Instance.Toast(AppResources.Info_exporting);
+                            data = await App.Database.GetCSVDataAsync();
 
-                        file.writeFile(data);
-                        UserDialogs.Instance.Toast(AppResources.Info_exported);
+                            await file.writeFile(data);
+                            UserDialogs.Instance.Toast(AppResources.Info_exported);
+                        }
+                        catch (Exception)
+                        {
+                            UserDialogs.Instance.ShowError(AppResources.Error, 2000);
+                        }
                         btnExport.IsEnabled = true;
                     });
                 }
             }
             catch (Exception)
             {
-
+                UserDialogs.Instance.ShowError(AppResources.Error, 2000);
             }
         }
 
@@ -443,7 +458,25 @@ namespace Nautilus
         {
             lblConnectionSpeed.Text = App.bleViewModel.nautilusCom.kbps + " kbit/s";
             
-            return true;
+            timerRunning = onScreen;
+            return onScreen;
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            onScreen = true;
+            if (!timerRunning)
+            {
+                timerRunning = true;
+                Device.StartTimer(TimeSpan.FromMilliseconds(REFRESH_TIME), OnTimerTick);
+            }
+        }
+
+        protected override void OnDisappearing()
+        {
+            onScreen = false;
+            base.OnDisappearing();
         }
     }
 }

@@ -90,26 +90,29 @@ namespace Nautilus
                 canvas.DrawRect(rect, paint_background);
             }
 
-            // The buffer is read by index and cleared afterwards. Samples added from another
-            // thread in between would be lost.
-            for (int i = 0; i < App.bleViewModel.nautilusCom.ecg.Count(); i++)
+            // The buffer is read and cleared under the lock the radio's thread appends under, so
+            // no sample comes in between.
+            lock (App.bleViewModel.nautilusCom.ecg)
             {
-                
-                float conv = NautilusCalc.convertAS7024ECG(App.bleViewModel.nautilusCom.ecg[i]);
-                conv = conv + ECG_OFFSET;
-                value = convertToDrawableValue(conv, ECG_RANGE, height);
-        
-                // A blank band of BLANK_SPACE pixels is cleared ahead of the pen, so the old sweep
-                // is wiped just before it is overwritten.
-                SKRect rect = new SKRect(last_point_ecg.X + TRANSLATION_STEPSIZE, PADDING - paint_ecg.StrokeWidth, last_point_ecg.X + BLANK_SPACE, height - PADDING - paint_ecg.StrokeWidth);
-                canvas.DrawRect(rect, paint_background);
-                canvas.DrawLine(last_point_ecg.X, last_point_ecg.Y, last_point_ecg.X + TRANSLATION_STEPSIZE, height / 2 - value, paint_ecg);
-                last_point_ecg.X += TRANSLATION_STEPSIZE;
-                last_point_ecg.Y = height / 2 - value;
+                for (int i = 0; i < App.bleViewModel.nautilusCom.ecg.Count(); i++)
+                {
+                    
+                    float conv = NautilusCalc.convertAS7024ECG(App.bleViewModel.nautilusCom.ecg[i]);
+                    conv = conv + ECG_OFFSET;
+                    value = convertToDrawableValue(conv, ECG_RANGE, height);
+            
+                    // A blank band of BLANK_SPACE pixels is cleared ahead of the pen, so the old sweep
+                    // is wiped just before it is overwritten.
+                    SKRect rect = new SKRect(last_point_ecg.X + TRANSLATION_STEPSIZE, PADDING - paint_ecg.StrokeWidth, last_point_ecg.X + BLANK_SPACE, height - PADDING - paint_ecg.StrokeWidth);
+                    canvas.DrawRect(rect, paint_background);
+                    canvas.DrawLine(last_point_ecg.X, last_point_ecg.Y, last_point_ecg.X + TRANSLATION_STEPSIZE, height / 2 - value, paint_ecg);
+                    last_point_ecg.X += TRANSLATION_STEPSIZE;
+                    last_point_ecg.Y = height / 2 - value;
+                }
+                // The samples have been drawn, so they are dropped and the next paint does not draw
+                // them again.
+                App.bleViewModel.nautilusCom.ecg.Clear();
             }
-            // The samples have been drawn, so they are dropped and the next paint does not draw
-            // them again.
-            App.bleViewModel.nautilusCom.ecg.Clear();
         }
 
         public void OnPainting_Pulse_Piecewise(object sender, SKPaintSurfaceEventArgs e)
@@ -131,21 +134,24 @@ namespace Nautilus
                 canvas.DrawRect(rect, paint_background);
             }
 
-            for (int i = 0; i < App.bleViewModel.nautilusCom.pulse.Count(); i++)
+            lock (App.bleViewModel.nautilusCom.pulse)
             {
-                float conv = NautilusCalc.convertAS7024Pulse(App.bleViewModel.nautilusCom.pulse[i]);
-               
-                value = convertToDrawableValue(conv, PULSE_RANGE, height);
-                
-                // Same sweep as ECG. PULSE_RANGE is 3000, so a raw value 3000 above 6000 reaches a
-                // full canvas height before clamping.
-                SKRect rect = new SKRect(last_point_pulse.X + TRANSLATION_STEPSIZE, PADDING - paint_pulse.StrokeWidth, last_point_pulse.X + BLANK_SPACE, height - PADDING - paint_pulse.StrokeWidth);
-                canvas.DrawRect(rect, paint_background);
-                canvas.DrawLine(last_point_pulse.X, last_point_pulse.Y, last_point_pulse.X + TRANSLATION_STEPSIZE, height / 2 - value, paint_pulse);
-                last_point_pulse.X += TRANSLATION_STEPSIZE;
-                last_point_pulse.Y = height / 2 - value;
+                for (int i = 0; i < App.bleViewModel.nautilusCom.pulse.Count(); i++)
+                {
+                    float conv = NautilusCalc.convertAS7024Pulse(App.bleViewModel.nautilusCom.pulse[i]);
+                   
+                    value = convertToDrawableValue(conv, PULSE_RANGE, height);
+                    
+                    // Same sweep as ECG. PULSE_RANGE is 3000, so a raw value 3000 above 6000 reaches a
+                    // full canvas height before clamping.
+                    SKRect rect = new SKRect(last_point_pulse.X + TRANSLATION_STEPSIZE, PADDING - paint_pulse.StrokeWidth, last_point_pulse.X + BLANK_SPACE, height - PADDING - paint_pulse.StrokeWidth);
+                    canvas.DrawRect(rect, paint_background);
+                    canvas.DrawLine(last_point_pulse.X, last_point_pulse.Y, last_point_pulse.X + TRANSLATION_STEPSIZE, height / 2 - value, paint_pulse);
+                    last_point_pulse.X += TRANSLATION_STEPSIZE;
+                    last_point_pulse.Y = height / 2 - value;
+                }
+                App.bleViewModel.nautilusCom.pulse.Clear();
             }
-            App.bleViewModel.nautilusCom.pulse.Clear();
         }
 
         private void initECG(SKPaintSurfaceEventArgs e)
@@ -202,8 +208,10 @@ namespace Nautilus
         {
             last_point_ecg.X = 0;
             last_point_pulse.X = 0;
-            App.bleViewModel.nautilusCom.ecg.Clear();
-            App.bleViewModel.nautilusCom.pulse.Clear();
+            lock (App.bleViewModel.nautilusCom.ecg)
+                App.bleViewModel.nautilusCom.ecg.Clear();
+            lock (App.bleViewModel.nautilusCom.pulse)
+                App.bleViewModel.nautilusCom.pulse.Clear();
         }
     }
 }

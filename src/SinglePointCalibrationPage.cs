@@ -331,7 +331,8 @@ namespace Nautilus
                 currUser.calibrationDate = DateTime.Now.ToString();
 
                 // The user is saved to the database before it is sent to the sensor; the page is
-                // popped only after both.
+                // popped only after both. A second tap meanwhile finds no handler.
+                btnNext.Clicked -= btnNext_Clicked_Next;
                 await App.Database.SaveUserAsync(currUser);
                 App.bleViewModel.nautilusCom.setUserData(currUser.toUserData_t());
                 await Task.Delay(100);

@@ -167,8 +167,8 @@ namespace Nautilus
 		}
 
 		/// <summary>
-		/// The button walks through four handlers; each one unhooks itself and hooks the next, so
-		/// exactly one handler is attached at a time.
+		/// The button walks through four handlers; each one unhooks itself and hooks the next (the
+		/// last hooks none), so at most one handler is attached at a time.
 		/// </summary>
 		void btnFirst_Clicked(object sender, EventArgs e)
 		{
@@ -212,13 +212,18 @@ namespace Nautilus
 
 		async void btnNext_Clicked_Next(object sender, EventArgs e)
 		{
+			// Both branches below leave the page, so a second tap during the save does nothing.
+			btnNext.Clicked -= btnNext_Clicked_Next;
+
 			//Do medianMeasureBP for validation
 			BloodPressure bpMedian = new BloodPressure(medianSBP, medianDBP);
 			Boolean bloodPressureValid = new BPValidator().Validate(bpMedian).IsValid;
 
-			// Convert.ToInt32 on a null or empty entry yields 0, and non-numeric text throws; a 0
-			// reference fails the range checks and is treated as invalid.
-			BloodPressure bp = new BloodPressure(Convert.ToInt32(entSBP.Text), Convert.ToInt32(entDBP.Text));
+			// TryParse leaves 0 on an empty or non-numeric entry; a 0 reference fails the range
+			// checks and is treated as invalid.
+			int.TryParse(entSBP.Text, out int enteredSBP);
+			int.TryParse(entDBP.Text, out int enteredDBP);
+			BloodPressure bp = new BloodPressure(enteredSBP, enteredDBP);
 			App.dataModel.setCalibrationEvent(bp.systolic, bp.diastolic);
 
 			// If the median itself fails BPValidator, neither gain nor offset is touched and both

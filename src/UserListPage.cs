@@ -97,12 +97,11 @@ namespace Nautilus
             // adding elements to layout
             sbSearch = new SearchBar { SearchCommand = new Command(async () =>
             {
-                // Any search result replaces the current user, and a name that is not found leaves
-                // it null.
-                App.bleViewModel.currentUser = await App.Database.GetUserByNameAsync(sbSearch.Text);
+                // A name that is not found selects no one and leaves the current user as it is.
+                User found = await App.Database.GetUserByNameAsync(sbSearch.Text);
                 // Selecting the found user raises ItemSelected, which then runs the full selection
                 // path above.
-                lvUserlist.SelectedItem = App.bleViewModel.currentUser; // set selected item if found
+                lvUserlist.SelectedItem = found; // set selected item if found
             }) };
             if (Device.RuntimePlatform == Device.Android)
             {
@@ -142,9 +141,9 @@ namespace Nautilus
 
                 await App.Database.DeleteUserAsync(user);
 
-                // tell nautilus to delete its user 
+                // tell nautilus to delete its user, when it was the current one
                 // currently just invalid User
-                if (App.bleViewModel.IsConnected)
+                if (App.bleViewModel.IsConnected && App.bleViewModel.currentUser == null)
                 {
                     // A user with an empty name stands for no profile; sending it overwrites the
                     // profile on the device.

@@ -114,13 +114,29 @@ namespace Nautilus.Tests
             // After 120/80 on 112/76 (offsets 8/4) the median 140/96 gives differences 20 (SBP) and 16 (DBP).
             // 129/40: SBP differs by 9 from 120, DBP gain −40/16 = −2.5 is out; neither changes.
             // 100/60: SBP's differences have opposite signs; DBP gain −20/16 = −1.25 is in, offset 60 + 120.
+            // Text and an empty entry read as 0: both invalid, nothing changes.
             string output = run.Run(ConnectThenUser + "menu 6\n" + SinglePoint +
                 "tap 5\ntap 12\ntap 12\nwait 5\ntap 12\ntype 9 129\ntype 11 40\ntap 12\nwait 0.5\n" +
-                "tap 5\ntap 12\ntap 12\ntap 12\ntype 9 100\ntype 11 60\ntap 12\nwait 0.5");
+                "tap 5\ntap 12\ntap 12\ntap 12\ntype 9 100\ntype 11 60\ntap 12\nwait 0.5\n" +
+                "tap 5\ntap 12\ntap 12\ntap 12\ntype 9 abc\ntype 11\ntap 12\nwait 0.5\nshow");
 
-            Assert.Equal(2, Count(output, "[toast] Calibration invalid"));
+            Assert.Equal(3, Count(output, "[toast] Calibration invalid"));
+            Assert.DoesNotContain("[exception]", output);
+            Assert.Contains("== \"Calibration\" View", output.Substring(output.LastIndexOf("[toast]")));
             Assert.Equal(2, Count(output.Substring(output.IndexOf(SinglePointSent)), "[ble] written 11"));
             Assert.Contains(Anna + "08 00 b4 00 00 00 80 3f 00 00 a0 bf", output);
+        }
+
+        [Fact]
+        public void CalibValidatorNamesTheDifferenceThatFails()
+        {
+            var bp = new BloodPressure(120, 80);
+            // systolic: dx and dy of opposite signs; diastolic: a negative gain passes, a dx under 10 does not
+            var systolic = new CalibValidator(EnumBloodPressure.systolic).Validate(new CalibrationStruct(bp, 1.2f, 20, -24));
+            var diastolic = new CalibValidator(EnumBloodPressure.diastolic).Validate(new CalibrationStruct(bp, -1.2f, 5, -24));
+
+            Assert.Equal(new[] { "dx" }, systolic.Errors.Select(e => e.PropertyName));
+            Assert.Equal(new[] { "dx" }, diastolic.Errors.Select(e => e.PropertyName));
         }
     }
 }

@@ -13,6 +13,7 @@ namespace Nautilus.Tests
 
         static string Last(string output, string marker) => output.Substring(output.LastIndexOf(marker));
         static string After(string output, string marker) => output.Substring(output.IndexOf(marker));
+        static string Between(string output, string from, string to) => After(output, from).Substring(0, After(output, from).IndexOf(to));
 
         [Fact]
         public void ListsUsersAndSearchSelectsOnlyAStoredName()
@@ -76,11 +77,11 @@ namespace Nautilus.Tests
         public void DeleteRemovesTheUserAndTheirMeasurementsFromListAndForm()
         {
             var run = new HostRun();
-            run.Run("menu 7\ntap 8\n" + AddAliceAndBob + "tap 2");
+            run.Run("menu 7\ntap 8\n" + AddAliceAndBob + "tap 10\ntype 2 Carl\ntap 18\nwait 0.5\ntap 2");
             run.Devices = "Nautilus A";
             run.Stream("02 78 50 3c 00 e8 03 00 00 00 00 00 00 00 00 00 00 00 00 00", "02 7a 52 3d 00 d0 07 00 00 00 00 00 00 00 00 00 00 00 00 00");
             string output = run.Run("wait 1\ntap 4\nwait 1\nmenu 7\ntap 15\nwait 1\n"
-                + "menu 4\ntap 5\nno\nshow\ntap 5\nyes\nwait 1\nshow\nmenu 7\ntap 15\nwait 1\nmenu 1\nshow\n"
+                + "menu 4\ntap 13\nyes\nwait 1\ntap 5\nno\nshow\ntap 5\nyes\nwait 1\nshow\nmenu 7\ntap 15\nwait 1\nmenu 1\nshow\n"
                 + "menu 4\ntap 2\nwait 1\nmenu 4\ntap 4\ntap 19\nyes\nwait 1\nshow\nmenu 1\nshow");
 
             string[] exports = Directory.GetFiles(run.External, "export_*.csv").OrderBy(f => f).ToArray();
@@ -89,6 +90,8 @@ namespace Nautilus.Tests
             Assert.Equal(new[] { "user;time;sbp;dbp;hr" }, File.ReadAllLines(exports[1]));
 
             Assert.Contains("[alert] Warning: Do you wish to delete the selected user? (Alice)", output);
+            // Carl was not current: the module keeps Alice's profile
+            Assert.DoesNotContain("[ble] written", Between(output, "(Carl)", "(Alice)"));
             Assert.Contains(" 1 search: ()\n 2 row: Alice\n", After(output, "(Alice)"));
             Assert.Contains("[ble] written 11 00 29 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00", output);
             Assert.Contains("== \"User\" View\n 1 search: ()\n 2 row: Bob\n 3   label: Bob\n 4   button: ic_action_edit.png\n 5   button: ic_action_delete.png\n 6 toolbar: Add user", output);
