@@ -172,9 +172,8 @@ namespace Nautilus
             App.BluetoothAdapter.DeviceDisconnected += DeviceDisconnected;
             App.BluetoothAdapter.DeviceConnectionLost += DeviceConnectionLost;
             App.BluetoothAdapter.ScanTimeoutElapsed += ScanTimeoutElapsed;
-            // One token source serves the whole view model. It is set to cancel 10 s after
-            // construction, and both progress dialogs cancel it too. It is never replaced, so once
-            // it is cancelled, every later ConnectToKnownDeviceAsync call gets a cancelled token.
+            // Each connect replaces this token source with its own, which its progress dialog
+            // cancels; a known-device connect's also cancels after 10 s.
             tokenSource = new CancellationTokenSource();
             tokenSource.CancelAfter(10000);
             nautilusCom = new NautilusCom_t(480, 480);
@@ -219,6 +218,7 @@ namespace Nautilus
                 // is shown instead.
                 if (currentDevice != null && currentDevice.State != DeviceState.Connected)
                 {
+                    tokenSource = new CancellationTokenSource();
                     ConnectParameters parameters = new ConnectParameters(false,false);
                     ProgressDialogConfig config = new ProgressDialogConfig
                     {
@@ -232,7 +232,7 @@ namespace Nautilus
                     using (var progress = UserDialogs.Instance.Progress(config))
                     {
                         progress.Show();
-                        await App.BluetoothAdapter.ConnectToDeviceAsync(currentDevice, parameters);
+                        await App.BluetoothAdapter.ConnectToDeviceAsync(currentDevice, parameters, tokenSource.Token);
                     }
                     if(currentDevice.Name != null)
                     {
@@ -244,6 +244,7 @@ namespace Nautilus
                 else
                 {
                     UserDialogs.Instance.ShowError(AppResources.Error_connection, 2000);
+                    IsConnecting = false;
                 }
             }
             catch (Exception)
@@ -260,6 +261,8 @@ namespace Nautilus
         {
             IsConnecting = true;
             IsScanning = false;
+            tokenSource = new CancellationTokenSource();
+            tokenSource.CancelAfter(10000);
             try
             {
                 ConnectParameters parameters = new ConnectParameters(false,false);
@@ -283,13 +286,14 @@ namespace Nautilus
                     IsConnecting = false;
                     IsConnected = true;
                     // The handler is called directly here because this path assigns currentDevice
-                    // only after the connect call returns, so the service setup in DeviceConnected
-                    // needs currentDevice already set.
+                    // only after the connect call returns, so DeviceConnected passed over the
+                    // adapter's event and its service setup runs now.
                     DeviceConnected(this, new DeviceEventArgs());
                 }
                 else
                 {
                     UserDialogs.Instance.ShowError(AppResources.Error_connection, 2000);
+                    IsConnecting = false;
                 }
             }
             catch (DeviceConnectionException)
@@ -315,10 +319,11 @@ namespace Nautilus
 
         public async void DeviceConnected(object sender, DeviceEventArgs e)
         {
-            // The backing field is set directly, so IsConnected and IsDisconnected raise no change
-            // notification from this handler; the same holds for the disconnect and
-            // connection-lost handlers.
-            isConnected = true;
+            // The adapter's event for a device that is not currentDevice (as during a known-device
+            // connect, before currentDevice is assigned) is left to the caller that assigns it.
+            if (e.Device != null && e.Device != currentDevice)
+                return;
+            IsConnected = true;
             // Both characteristics are cleared first, so a failure part way through setup never
             // leaves handles from an earlier connection in use.
             fromSimblee = null;
@@ -379,7 +384,7 @@ namespace Nautilus
 
         private void DeviceDisconnected(object sender, DeviceEventArgs e)
         {
-            isConnected = false;
+            IsConnected = false;
             if (currentDevice != null && currentDevice.Name != null)
             {
                 UserDialogs.Instance.Toast(AppResources.Info_disconnectedFrom + currentDevice.Name + "!");
@@ -388,7 +393,7 @@ namespace Nautilus
 
         private void DeviceConnectionLost(object sender, DeviceEventArgs e)
         {
-            isConnected = false;
+            IsConnected = false;
             // The confirmed start is cleared, so after a reconnect the start measurement has to be
             // confirmed again.
             App.bleViewModel.nautilusCom.startMeasureConfirmed = false;
@@ -530,7 +535,7 @@ namespace Nautilus
             return result;
         }
 
-        public void startScanningForDevices()
+        public async void startScanningForDevices()
         {
             IsScanning = true;
             try
@@ -549,12 +554,12 @@ namespace Nautilus
                         DiscoveredDevices.Add(new DeviceBinding(currentDevice, AppResources.disconnect, true));
                     });
                 }
-                // The scan is not awaited, so the catch below sees only errors thrown before its
-                // first await.
-                App.BluetoothAdapter.StartScanningForDevicesAsync();
+                // The scan is awaited, so the catch below also sees errors that end it later.
+                await App.BluetoothAdapter.StartScanningForDevicesAsync();
             }
             catch (Exception)
             {
+                IsScanning = false;
                 UserDialogs.Instance.ShowError(AppResources.Error_scanning, 2000);
             }
         }

@@ -52,7 +52,7 @@ namespace Plugin.BLE.Abstractions.Contracts
         event EventHandler ScanTimeoutElapsed;
         Task StartScanningForDevicesAsync();
         Task StopScanningForDevicesAsync();
-        Task ConnectToDeviceAsync(IDevice device, ConnectParameters connectParameters);
+        Task ConnectToDeviceAsync(IDevice device, ConnectParameters connectParameters, CancellationToken cancellationToken = default);
         Task<IDevice> ConnectToKnownDeviceAsync(Guid deviceGuid, ConnectParameters connectParameters, CancellationToken cancellationToken = default);
         Task DisconnectDeviceAsync(IDevice device);
     }
@@ -202,8 +202,9 @@ namespace Plugin.BLE
             return Task.CompletedTask;
         }
 
-        public Task ConnectToDeviceAsync(IDevice device, ConnectParameters connectParameters)
+        public Task ConnectToDeviceAsync(IDevice device, ConnectParameters connectParameters, CancellationToken cancellationToken = default)
         {
+            cancellationToken.ThrowIfCancellationRequested();
             if (!(device is SimulatedDevice simulated))
                 throw new DeviceConnectionException("Device is not known to this adapter.");
             Connect(simulated);
