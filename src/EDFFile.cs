@@ -62,8 +62,8 @@ namespace Nautilus
 
         public void addAnnotations(List<EDFAnnotation> annotations)
         {
-            // The annotation text must fit in numSamples * 2 = 400 bytes, or the copy loop below
-            // throws.
+            // The annotation text takes numSamples * 2 = 400 bytes, or as many more samples as a
+            // longer text needs.
             int numSamples = 200;
             EDFSignal signal = new EDFSignal()
             {
@@ -103,6 +103,8 @@ namespace Nautilus
             }
 
             byte[] data = Encoding.UTF8.GetBytes(asString);
+            Array.Resize(ref buffer, Math.Max(buffer.Length, data.Length + data.Length % 2));
+            signal.NumberOfSamplesPerDataRecord = buffer.Length / 2;
             for (int i = 0; i < data.Length;i++)
             {
                 buffer[i] = data[i];
@@ -128,9 +130,10 @@ namespace Nautilus
 
             byte[] byte_array = new byte[2];
 
-            // Each record holds 200 samples of signal 0, then 200 of signal 1. Both lists need at
-            // least NumberOfDataRecords * 200 values, or GetRange throws. Three records give 3 *
-            // 400 * 2 = 2400 bytes.
+            // Each record holds 200 samples of signal 0, then signal 1's samples per record (200
+            // for ECG). Signal 0 needs at least NumberOfDataRecords * 200 values, or GetRange
+            // throws; records past the end of signal 1 (annotations fill only the first) get
+            // zeros. Three records of 200 and 200 give 3 * 400 * 2 = 2400 bytes.
             for (int index = 0; index < this.Header.NumberOfDataRecords; index++)
             {
                 foreach (ushort i in this.Header.Signals[0].values.GetRange(index * 200, 200))
@@ -140,7 +143,8 @@ namespace Nautilus
                     byteList.Add(byte_array[1]);
                 }
 
-                foreach (ushort i in this.Header.Signals[1].values.GetRange(index * 200, 200))
+                int count = this.Header.Signals[1].NumberOfSamplesPerDataRecord;
+                foreach (ushort i in this.Header.Signals[1].values.Skip(index * count).Concat(new ushort[count]).Take(count))
                 {
                     byte_array = BitConverter.GetBytes(i);
                     byteList.Add(byte_array[0]);

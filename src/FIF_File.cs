@@ -31,12 +31,11 @@ namespace Nautilus
             _PatientInformation = new EDFLocalPatientIdentification(getFixedLengthString(string.Empty, EDFHeader.FixedLength_LocalPatientIdentification).ToCharArray());
             _RecordingInformation = new EDFLocalRecordingIdentification(getFixedLengthString(string.Empty, EDFHeader.FixedLength_LocalRecordingIdentifiaction).ToCharArray());
             DateTime minimum = DateTime.MinValue;
-            // DateTime.MinValue gives "01.01.01" as the start date and "12.00.00" as the start
-            // time, because the 12-hour "hh" format is used here. The StartDateTime setter uses
-            // "HH", so midnight becomes "00.00.00" there.
+            // DateTime.MinValue gives "01.01.01" as the start date and "00.00.00" as the start
+            // time, in the same 24-hour "HH" format as the StartDateTime setter.
             StartDateFIF = minimum.ToString("dd.MM.yy");
             minimum = DateTime.MinValue;
-            StartTimeFIF = minimum.ToString("hh.mm.ss");
+            StartTimeFIF = minimum.ToString("HH.mm.ss");
             NumberOfBytes = 1024;
             Reserved = "";
             MinusOne = -1;

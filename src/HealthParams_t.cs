@@ -30,15 +30,14 @@ namespace Nautilus
         /// </summary>
         public override string ToString()
         {
-            // No scaling is applied, so a reader must divide the tenth-unit fields by ten to get
-            // the labelled unit.
+            // No scaling is applied; vagal tone and SDNN are labelled in their tenth-percent unit.
             return "blood pressure, systolic (mm Hg): " + sbp.ToString() + "\n" +
                 "blood pressure, diastolic (mm Hg): " + dbp.ToString() + "\n" +
                 "heart rate (beats/min): " + hr.ToString() + "\n" +
                 "pulse wave arrival (samples): " + pwa.ToString() + "\n" +
                 "rTime (ms): " + rTime.ToString() + "\n" +
-                "vagal tone (%): " + vagalTone.ToString() + "\n" +
-                "SDNN (?) (%): " + sdnn.ToString() + "\n" +
+                "vagal tone (0.1 %): " + vagalTone.ToString() + "\n" +
+                "SDNN (?) (0.1 %): " + sdnn.ToString() + "\n" +
                 "arterial elasticity (?): " + artElast.ToString() + "\n" +
                 "pulse wave velocity (?): " + pulseWavVel.ToString();
         }

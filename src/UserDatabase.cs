@@ -132,10 +132,10 @@ namespace Nautilus
 
             foreach (var measurement in timestamps)
             {
-                // One query per measurement. A measurement whose user no longer exists gives a
-                // null user and throws.
+                // One query per measurement. A measurement whose user no longer exists is exported
+                // without a name.
                 var user = await GetUserAsync(measurement.userID);
-                result.Add(new CSVData(user.username, measurement.datetime, measurement.sbp, measurement.dbp, measurement.hr));
+                result.Add(new CSVData(user?.username, measurement.datetime, measurement.sbp, measurement.dbp, measurement.hr));
             }
             return result;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace Nautilus.Tests
@@ -40,6 +41,23 @@ namespace Nautilus.Tests
             Assert.Equal(1000, BitConverter.ToUInt16(data, 400));
             Assert.Equal(200, BitConverter.ToUInt16(data, 800));
             Assert.Equal(1399, BitConverter.ToUInt16(data, 1598));
+        }
+
+        [Fact]
+        public void EdfAnnotationsHoldTheirWholeTextInTheFirstOfSeveralRecords()
+        {
+            var edf = new EDFFile();
+            edf.addSignal(new EDFSignal { Label = "pulse_finger", NumberOfSamplesPerDataRecord = 200, values = Samples(400, 0) });
+            string title = new string('x', 300);
+            edf.addAnnotations(new List<EDFAnnotation> { new EDFAnnotation { StartTime = 0.5, Duration = 1, Title = title }, new EDFAnnotation { StartTime = 1.5, Duration = 2, Title = title } });
+            edf.Header.NumberOfDataRecords = 2;
+
+            byte[] data = edf.getSignalBytes().ToArray();
+            int n = edf.Header.Signals[1].NumberOfSamplesPerDataRecord;
+            Assert.Equal(2 * (200 + n) * 2, data.Length);
+            Assert.Equal("+0\x14\x14\0+0.5\x15" + "1\x14" + title + "\x14\0+1.5\x15" + "2\x14" + title + "\x14\0", Encoding.UTF8.GetString(data, 400, 2 * n).TrimEnd('\0') + "\0");
+            Assert.Equal(200, BitConverter.ToUInt16(data, 4 * (200 + n) / 2));
+            Assert.All(data.Skip(2 * (200 + n) + 400), b => Assert.Equal(0, b));
         }
 
         [Fact]
