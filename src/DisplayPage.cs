@@ -54,7 +54,6 @@ namespace Nautilus
         Thickness margin = new Thickness(20, 0, 20, 0);
         double width = 0, height = 0;
         bool hp_timedout = true;
-        bool onScreen = true, timerRunning = true;
         // the newest health params each scale's average has taken in
         HealthParams_t hp_VT, hp_SDNN, hp_AE, hp_PWV;
         
@@ -89,8 +88,8 @@ namespace Nautilus
                 new SKColor(255, 255, 0),
                 new SKColor(255, 0, 0)
             };
-            // start timer; it runs while the page is on screen, and OnAppearing starts it again
-            Device.StartTimer(TimeSpan.FromMilliseconds(2168.9655172413795), OnTimerTick);
+            // start timer; it runs while the page is on screen
+            UIHelper.startTimerOnScreen(this, TimeSpan.FromMilliseconds(2168.9655172413795), OnTimerTick);
 
             signalPainter = new SignalPainter();
             
@@ -409,9 +408,8 @@ namespace Nautilus
             }
             hp_timedout = true;
 
-            // Returning false, once the page is off screen, ends the timer.
-            timerRunning = onScreen;
-            return onScreen;
+            // Returning true keeps the timer repeating while the page is on screen.
+            return true;
         }
 
         async Task tryReconnect()
@@ -444,12 +442,6 @@ namespace Nautilus
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            onScreen = true;
-            if (!timerRunning)
-            {
-                timerRunning = true;
-                Device.StartTimer(TimeSpan.FromMilliseconds(2168.9655172413795), OnTimerTick);
-            }
 
             // The handlers are attached on every appearance and detached in OnDisappearing.
             App.bleViewModel.nautilusCom.EcgPulseUpdated += EcgPulseUpdated;
@@ -470,7 +462,6 @@ namespace Nautilus
 
         protected override void OnDisappearing()
         {
-            onScreen = false;
             App.bleViewModel.nautilusCom.EcgPulseUpdated -= EcgPulseUpdated;
             App.bleViewModel.nautilusCom.HealthParamsUpdated -= HealthParamsUpdated;
             base.OnDisappearing();

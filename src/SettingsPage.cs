@@ -23,7 +23,6 @@ namespace Nautilus
 
         private Label lblConnectionSpeed;
         private Button btnExport;
-        private bool onScreen = true, timerRunning = true;
 
         public SettingsPage()
 		{
@@ -38,9 +37,8 @@ namespace Nautilus
                 Text = "0 kbit/s"
             };
 
-            // The timer runs while the page is on screen: OnTimerTick ends it once the page is
-            // left, and OnAppearing starts it again.
-            Device.StartTimer(TimeSpan.FromMilliseconds(REFRESH_TIME), OnTimerTick);
+            // The timer runs while the page is on screen, and again whenever it reappears.
+            UIHelper.startTimerOnScreen(this, TimeSpan.FromMilliseconds(REFRESH_TIME), OnTimerTick);
 
 
             var lblGeneralSettings = new Label
@@ -458,25 +456,7 @@ namespace Nautilus
         {
             lblConnectionSpeed.Text = App.bleViewModel.nautilusCom.kbps + " kbit/s";
             
-            timerRunning = onScreen;
-            return onScreen;
-        }
-
-        protected override void OnAppearing()
-        {
-            base.OnAppearing();
-            onScreen = true;
-            if (!timerRunning)
-            {
-                timerRunning = true;
-                Device.StartTimer(TimeSpan.FromMilliseconds(REFRESH_TIME), OnTimerTick);
-            }
-        }
-
-        protected override void OnDisappearing()
-        {
-            onScreen = false;
-            base.OnDisappearing();
+            return true;
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 using Xamarin.Forms.PlatformConfiguration.WindowsSpecific;
@@ -24,6 +25,25 @@ namespace Nautilus
             grid.Children.Add(right, 1, 0);
 
             return grid;
+        }
+
+        /// <summary>
+        /// Device.StartTimer for a page: the timer runs while the page is on screen, ends once the
+        /// page has left it, and starts again when the page appears.
+        /// </summary>
+        public static void startTimerOnScreen(ContentPage page, TimeSpan interval, Func<bool> callback)
+        {
+            bool onScreen = true, running = false;
+            void start()
+            {
+                if (running)
+                    return;
+                running = true;
+                Device.StartTimer(interval, () => running = onScreen && callback());
+            }
+            page.Appearing += (s, e) => { onScreen = true; start(); };
+            page.Disappearing += (s, e) => onScreen = false;
+            start();
         }
     }
 }
