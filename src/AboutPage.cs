@@ -35,13 +35,13 @@ namespace Nautilus
                 Text = $"{App.bleViewModel.nautilusCom.getFirmwareVersion()}"
             };
 
-			var label2 = new Label
+			var lblMeasurementInfo = new Label
 			{
 				Text = AppResources.measurementInfo,
 				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
 			};
 
-			var label3 = new Label
+			var lblCredits = new Label
 			{
 				Text = AppResources.Title_CreditPage,
 				HorizontalOptions = LayoutOptions.CenterAndExpand,
@@ -55,7 +55,7 @@ namespace Nautilus
 			tapGestureRecognizer.Tapped += (s, e) => {
 				OnLabelClicked();
 			};
-			label3.GestureRecognizers.Add(tapGestureRecognizer);
+			lblCredits.GestureRecognizers.Add(tapGestureRecognizer);
 
 			// One-unit-high grey boxes stretched to full width act as horizontal divider lines
 			// around the version row.
@@ -81,7 +81,7 @@ namespace Nautilus
 				{
 					Children =
 					{
-						label2,
+						lblMeasurementInfo,
 						new Image
 						{
 							Source = ImageSource.FromFile("MobileDemo_front_sw_small.jpg")
@@ -96,7 +96,7 @@ namespace Nautilus
 								appVersion, appVersionNumber
 							},
 							Orientation = StackOrientation.Horizontal
-						}, new StackLayout { Children = { fwVersion, fwVersionNumber }, Orientation = StackOrientation.Horizontal }, bw2,label3,
+						}, new StackLayout { Children = { fwVersion, fwVersionNumber }, Orientation = StackOrientation.Horizontal }, bw2,lblCredits,
 					},
 
 					Margin = new Thickness(10, 10)

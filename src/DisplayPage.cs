@@ -107,8 +107,8 @@ namespace Nautilus
             };
             canvas_pulse.PaintSurface += signalPainter.OnPainting_Pulse_Piecewise;
 
-            // echartaxis
-            Label echartaxislabel = new Label()
+            // autonomic nervous system
+            Label nervousSystemLabel = new Label()
             {
                 Text = AppResources.autonomicNervousSystem,
                 FontAttributes = FontAttributes.Bold,
@@ -150,18 +150,18 @@ namespace Nautilus
             Grid vtgrid = UIHelper.putIntoHorizontalGrid(vtperclabel, canvas_VT, margin);
             Grid sdnngrid = UIHelper.putIntoHorizontalGrid(sdnnperclabel, canvas_SDNN, margin);
 
-            StackLayout echarts = new StackLayout
+            StackLayout nervousSystemScales = new StackLayout
             {
                 Children =
                 {
-                    echartaxislabel,
+                    nervousSystemLabel,
                     vtgrid,
                     sdnngrid
                 }
             };
 
-            // wawartaxis
-            Label wawartaxislabel = new Label()
+            // arterial system
+            Label arterialSystemLabel = new Label()
             {
                 Text = AppResources.arterialSystem,
                 FontAttributes = FontAttributes.Bold,
@@ -203,11 +203,11 @@ namespace Nautilus
             Grid aegrid = UIHelper.putIntoHorizontalGrid(aeperclabel, canvas_AE, margin);
             Grid pwvgrid = UIHelper.putIntoHorizontalGrid(pwvperclabel, canvas_PWV, margin);
 
-            StackLayout wawars = new StackLayout
+            StackLayout arterialSystemScales = new StackLayout
             {
                 Children =
                 {
-                    wawartaxislabel,
+                    arterialSystemLabel,
                     aegrid,
                     pwvgrid
                 }
@@ -303,7 +303,7 @@ namespace Nautilus
                 HeightRequest = App.ScreenHeight * 0.14
             };
 
-            // echarts
+            // nervous system scales
             BoxView separator2 = new BoxView()
             {
                 HeightRequest = 1,
@@ -311,7 +311,7 @@ namespace Nautilus
                 Color = Color.Gray
             };
 
-            // wawars
+            // arterial system scales
             BoxView separator3 = new BoxView()
             {
                 HeightRequest = 1,
@@ -336,9 +336,9 @@ namespace Nautilus
                 {
                     valuelayouts,
                     separator2,
-                    echarts,
+                    nervousSystemScales,
                     separator3,
-                    wawars
+                    arterialSystemScales
                 }
             };
 

@@ -172,12 +172,12 @@ namespace Nautilus
             int cnt_measurements = measurements.Count();
             // Two identical columns give the heat map two cells along Y (Y0=0 to Y1=1), so each
             // day draws as a full-height band of one colour.
-            double[,] demodata_bloodpressure = new double[cnt_measurements, 2];
+            double[,] data_systolic = new double[cnt_measurements, 2];
 
             for (int i = 0; i < cnt_measurements; i++)
             {
-                demodata_bloodpressure[i, 0] = measurements[i].sbp; //SBP
-                demodata_bloodpressure[i, 1] = measurements[i].sbp; //SBP
+                data_systolic[i, 0] = measurements[i].sbp; //SBP
+                data_systolic[i, 1] = measurements[i].sbp; //SBP
             }
 
             // X0 and X1 are the centres of the first and last cells. With 31 rows that is one unit
@@ -190,7 +190,7 @@ namespace Nautilus
                 Y1 = 1,
                 Interpolate = true,
                 RenderMethod = HeatMapRenderMethod.Bitmap,
-                Data = demodata_bloodpressure
+                Data = data_systolic
             };
             pmSBPtendency.Series.Add(s);
 
@@ -224,12 +224,12 @@ namespace Nautilus
                 IsZoomEnabled = false,
             });
 
-            double[,] demodata_bloodpressure_diastolic = new double[cnt_measurements, 2];
+            double[,] data_diastolic = new double[cnt_measurements, 2];
 
             for (int i = 0; i < cnt_measurements; i++)
             {
-                demodata_bloodpressure_diastolic[i, 0] = measurements[i].dbp; //DBP
-                demodata_bloodpressure_diastolic[i, 1] = measurements[i].dbp; //DBP
+                data_diastolic[i, 0] = measurements[i].dbp; //DBP
+                data_diastolic[i, 1] = measurements[i].dbp; //DBP
             }
 
             HeatMapSeries s2 = new HeatMapSeries
@@ -240,7 +240,7 @@ namespace Nautilus
                 Y1 = 1,
                 Interpolate = true,
                 RenderMethod = HeatMapRenderMethod.Bitmap,
-                Data = demodata_bloodpressure_diastolic
+                Data = data_diastolic
             };
             pmDBPtendency.Series.Add(s2);
 
@@ -287,12 +287,12 @@ namespace Nautilus
             });
 
 
-            double[,] demodata_pwv = new double[cnt_measurements, 2];
+            double[,] data_pwv = new double[cnt_measurements, 2];
 
             for (int i = 0; i < cnt_measurements; i++)
             {
-                demodata_pwv[i, 0] = measurements[i].pwv; //PWV 
-                demodata_pwv[i, 1] = measurements[i].pwv; //PWV 
+                data_pwv[i, 0] = measurements[i].pwv; //PWV 
+                data_pwv[i, 1] = measurements[i].pwv; //PWV 
             }
 
             HeatMapSeries s3 = new HeatMapSeries
@@ -303,7 +303,7 @@ namespace Nautilus
                 Y1 = 1,
                 Interpolate = true,
                 RenderMethod = HeatMapRenderMethod.Bitmap,
-                Data = demodata_pwv
+                Data = data_pwv
             };
             pmPWVtendency.Series.Add(s3);
 
@@ -336,11 +336,11 @@ namespace Nautilus
             // The first index runs along X (two columns, X0=0 to X1=1), and the second runs along
             // Y (100 steps, 0 to 99). This gives a vertical gradient from the low-label end to the
             // high-label end.
-            double[,] demodata_legend = new double[2, 100];
+            double[,] data_legend = new double[2, 100];
             for (int i = 0; i < 100; i++)
             {
-                demodata_legend[0, i] = i;
-                demodata_legend[1, i] = i;
+                data_legend[0, i] = i;
+                data_legend[1, i] = i;
             }
 
             HeatMapSeries s4 = new HeatMapSeries
@@ -351,7 +351,7 @@ namespace Nautilus
                 Y1 = 4,
                 Interpolate = true,
                 RenderMethod = HeatMapRenderMethod.Bitmap,
-                Data = demodata_legend
+                Data = data_legend
             };
             pmLegend.Series.Add(s4);
 

@@ -13,13 +13,13 @@ namespace Nautilus
         private static double GetMedian(int[] array)
         {
             Array.Sort(array);
-            int num = array.Length;
-            int num2 = num / 2;
-            if (num % 2 == 0)
+            int count = array.Length;
+            int middle = count / 2;
+            if (count % 2 == 0)
             {
-                return ((double)array[num2] + (double)array[num2 - 1]) / 2.0;
+                return ((double)array[middle] + (double)array[middle - 1]) / 2.0;
             }
-            return (double)array[num2];
+            return (double)array[middle];
         }
 
         /// <summary>

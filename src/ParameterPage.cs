@@ -24,36 +24,36 @@ namespace Nautilus
 				HorizontalOptions = LayoutOptions.Center,
 				HorizontalTextAlignment = TextAlignment.Center,
 			};
-			var vt_tb = new Label
+			var vt_description = new Label
 			{
                 Text = AppResources.VT_description,
 				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
 			};
 
-			var vt_tb_imp = new Label
+			var vt_improve = new Label
 			{
 				Text = AppResources.VT_improve,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
 			};
-			var vt_tb_fig = new Label
+			var vt_fig1 = new Label
 			{
 				Text = AppResources.VT_fig1,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
 			};
 			// Source captions use the smallest named size and are centred to read as credits under
 			// their figure.
-			var vt_tb_src = new Label
+			var vt_source1 = new Label
 			{
                 Text = AppResources.VT_source1,
 				FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)),
 				HorizontalTextAlignment = TextAlignment.Center,
 			};
-			var vt_bw_fig = new Label
+			var vt_fig2 = new Label
 			{
                 Text = AppResources.VT_fig2,
 				FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
 			};
-			var vt_bw_src = new Label
+			var vt_source2 = new Label
 			{
                 Text = AppResources.VT_source2,
 				FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label)),
@@ -210,19 +210,19 @@ namespace Nautilus
 					{
 						Children =
 							{
-								vt_long, vt_tb,
+								vt_long, vt_description,
 								new Image()
 								{
 									Source = ImageSource.FromFile("vt1.png")
 								},
-								vt_tb_src,
-								vt_tb_fig,
+								vt_source1,
+								vt_fig1,
 								new Image() // Bild zur GF1K
 									{
 										Source = ImageSource.FromFile("vt2.jpg")
 									},
-								vt_bw_fig,
-								vt_headline3, vt_tb_imp
+								vt_fig2,
+								vt_headline3, vt_improve
 							},
 
 						Margin = new Thickness(10, 10)

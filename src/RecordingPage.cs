@@ -73,14 +73,14 @@ namespace Nautilus
             canvas_pulse.PaintSurface += signalPainter.OnPainting_Pulse_Piecewise;
 
             //Labels Info 
-            Label lblInfo = new Label { Text = AppResources.HR, FontAttributes = FontAttributes.Bold  };
-            lblInfo.HorizontalOptions = LayoutOptions.FillAndExpand; 
-            lblInfo.HorizontalTextAlignment = TextAlignment.Center; 
-            lblInfo.VerticalTextAlignment = TextAlignment.Center;      
-            Label lblHRInfo = new Label { Text = AppResources.measuredBP, FontAttributes = FontAttributes.Bold };
-            lblHRInfo.HorizontalOptions = LayoutOptions.FillAndExpand;
-            lblHRInfo.HorizontalTextAlignment = TextAlignment.Center;
-            lblHRInfo.VerticalTextAlignment = TextAlignment.Center;    
+            Label lblHRInfo = new Label { Text = AppResources.HR, FontAttributes = FontAttributes.Bold  };
+            lblHRInfo.HorizontalOptions = LayoutOptions.FillAndExpand; 
+            lblHRInfo.HorizontalTextAlignment = TextAlignment.Center; 
+            lblHRInfo.VerticalTextAlignment = TextAlignment.Center;      
+            Label lblRMBPInfo = new Label { Text = AppResources.measuredBP, FontAttributes = FontAttributes.Bold };
+            lblRMBPInfo.HorizontalOptions = LayoutOptions.FillAndExpand;
+            lblRMBPInfo.HorizontalTextAlignment = TextAlignment.Center;
+            lblRMBPInfo.VerticalTextAlignment = TextAlignment.Center;    
 
             //Labels Values 
             lblInfoVal = new Label {Text = AppResources.displayLabelText, FontSize = 32};
@@ -125,8 +125,8 @@ namespace Nautilus
             });
             // Row 0 holds the headings in columns 1 and 2 and leaves column 0 empty; row 1 holds
             // the three values, and adding to it creates the second row.
-            infoGrid.Children.Add(lblInfo, 1, 0);
-            infoGrid.Children.Add(lblHRInfo, 2, 0);
+            infoGrid.Children.Add(lblHRInfo, 1, 0);
+            infoGrid.Children.Add(lblRMBPInfo, 2, 0);
 
             infoGrid.Children.Add(lblInfoVal,0,1);
             infoGrid.Children.Add(lblHRVal, 1, 1);

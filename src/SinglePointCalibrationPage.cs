@@ -60,21 +60,21 @@ namespace Nautilus
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
                 HeightRequest = CANVAS_HEIGHT,
             };
-            var txt1 = new Label()
+            var lblMeasurement = new Label()
             {
                 Text = AppResources.currentMeasurement,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 HorizontalTextAlignment = TextAlignment.Center,
             };
-            var txt2 = new Label()
+            var lblExample = new Label()
             {
                 Text = AppResources.example,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 HorizontalTextAlignment = TextAlignment.Center,
             };
-            var examples = UIHelper.putIntoHorizontalGrid(txt1, txt2, new Thickness(2));
+            var examples = UIHelper.putIntoHorizontalGrid(lblMeasurement, lblExample, new Thickness(2));
             var grid_ecg = UIHelper.putIntoHorizontalGrid(canvas_ecg, new Image { Source = ImageSource.FromFile("ECG_sample_new.png")  }, new Thickness(2));
             grid_ecg.HeightRequest = CANVAS_HEIGHT;
             var grid_pulse = UIHelper.putIntoHorizontalGrid(canvas_pulse, new Image { Source = ImageSource.FromFile("Pulse_sample_new.png")}, new Thickness(2));
@@ -253,12 +253,12 @@ namespace Nautilus
 
             // Modifies the shared current user in place; the neutral gains and offsets stay on
             // that object and feed the offset sum in btnNext_Clicked_Next.
-            var tmp = App.bleViewModel.currentUser;
-            tmp.gainSys = 1.0f;
-            tmp.gainDia = 1.0f;
-            tmp.offsetSys = 0;
-            tmp.offsetDia = 0;
-            App.bleViewModel.nautilusCom.setUserData(tmp.toUserData_t());
+            var currUser = App.bleViewModel.currentUser;
+            currUser.gainSys = 1.0f;
+            currUser.gainDia = 1.0f;
+            currUser.offsetSys = 0;
+            currUser.offsetDia = 0;
+            App.bleViewModel.nautilusCom.setUserData(currUser.toUserData_t());
             await Task.Delay(100);
         }
 

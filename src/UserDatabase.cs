@@ -128,9 +128,9 @@ namespace Nautilus
         public async Task<List<CSVData>> GetCSVDataAsync()
         {
             var result = new List<CSVData>();
-            var timestamps = await GetMeasurementsAsync();
+            var measurements = await GetMeasurementsAsync();
 
-            foreach (var measurement in timestamps)
+            foreach (var measurement in measurements)
             {
                 // One query per measurement. A measurement whose user no longer exists is exported
                 // without a name.

@@ -54,13 +54,13 @@ namespace Nautilus
                     btnEdit.Clicked += btnEdit_Clicked;
                     btnEdit.SetBinding(ClassIdProperty, "ID");
 
-                    StackLayout protein = new StackLayout { Orientation = StackOrientation.Horizontal };
-                    protein.HorizontalOptions = LayoutOptions.FillAndExpand;
-                    protein.Children.Add(lblUserName);
-                    protein.Children.Add(btnEdit);
-                    protein.Children.Add(btnDelete);
+                    StackLayout slRow = new StackLayout { Orientation = StackOrientation.Horizontal };
+                    slRow.HorizontalOptions = LayoutOptions.FillAndExpand;
+                    slRow.Children.Add(lblUserName);
+                    slRow.Children.Add(btnEdit);
+                    slRow.Children.Add(btnDelete);
 
-                    ViewCell viewCell = new ViewCell { View = protein };
+                    ViewCell viewCell = new ViewCell { View = slRow };
                     return viewCell;
                 })
             };
