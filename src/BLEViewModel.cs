@@ -333,8 +333,7 @@ namespace Nautilus
                 try
                 {
                     currentDevice.UpdateConnectionInterval(ConnectionInterval.High);
-                    IService service = await currentDevice.GetServiceAsync(Guid.Parse("0000fe84-0000-1000-8000-00805f9b34fb"));
-                    SimbleeService = service;
+                    SimbleeService = await currentDevice.GetServiceAsync(Guid.Parse("0000fe84-0000-1000-8000-00805f9b34fb"));
                     if (SimbleeService != null)
                     {
                         // The writer is resolved before the listener, so toSimblee is already set
@@ -463,8 +462,7 @@ namespace Nautilus
             fromSimblee = null;
             try
             {
-                ICharacteristic characteristic = await SimbleeService.GetCharacteristicAsync(Guid.Parse("2d30c082-f39f-4ce6-923f-3484ea480596"));
-                fromSimblee = characteristic;
+                fromSimblee = await SimbleeService.GetCharacteristicAsync(Guid.Parse("2d30c082-f39f-4ce6-923f-3484ea480596"));
                 if(fromSimblee != null)
                 {
                     // The handler is removed before it is added, so a repeated setup never
@@ -492,8 +490,7 @@ namespace Nautilus
             toSimblee = null;
             try
             {
-                ICharacteristic characteristic = await SimbleeService.GetCharacteristicAsync(Guid.Parse("2d30c083-f39f-4ce6-923f-3484ea480596"));
-                toSimblee = characteristic;
+                toSimblee = await SimbleeService.GetCharacteristicAsync(Guid.Parse("2d30c083-f39f-4ce6-923f-3484ea480596"));
                 if(toSimblee == null)
                 {
                     UserDialogs.Instance.ShowError(AppResources.Error_characteristicWrite, 2000);
@@ -586,7 +583,7 @@ namespace Nautilus
             // first packet is dropped if it repeats the last one seen.
             if(result != prevResult)
             {
-                prevResult = BitConverter.ToString(bt);
+                prevResult = result;
                 // Only 20-byte payloads reach receivePacket; any other length is ignored, but it
                 // still becomes prevResult.
                 if(bt.Count() == 20)

@@ -149,7 +149,7 @@ namespace Nautilus
             if (isWaiting == true)
             {
                 SliderSeconds = SliderSeconds + 1;
-                StrSeconds = ((int)DURATION_SHORT - (int) SliderSeconds).ToString() + " s";
+                StrSeconds = (DURATION_SHORT - (int) SliderSeconds).ToString() + " s";
                 // The wait ends at exactly DURATION_SHORT. The flag cleared here is the one on
                 // App.dataModel, which is this instance only if this model is that object.
                 if (SliderSeconds == DURATION_SHORT)
@@ -339,11 +339,6 @@ namespace Nautilus
 
         private void saveEDFFile()
         {
-            // These are the same list objects, not copies. The signals keep references to them
-            // until the next startRec clears them.
-            List<ushort> ecg = ecg_edf;
-            List<ushort> pulse = pulse_edf;
-
             string sex = "";
             // The sex value 1 maps to "M", and any other value, including unset, maps to "F".
             if (App.bleViewModel.currentUser.sex == 1)
@@ -371,7 +366,9 @@ namespace Nautilus
             p.DigitalMaximum = 16383;
             p.PhysicalMinimum = 0;
             p.PhysicalMaximum = 16383;
-            p.values = pulse;
+            // The signals hold the same list objects, not copies, until the next startRec clears
+            // them.
+            p.values = pulse_edf;
 
             EDFSignal e = new EDFSignal();
             e.NumberOfSamplesPerDataRecord = 200;
@@ -382,7 +379,7 @@ namespace Nautilus
             e.PhysicalMinimum = 0;
             e.PhysicalMaximum = 16383;
             e.PhysicalDimension = "mV";
-            e.values = ecg;
+            e.values = ecg_edf;
 
             edfFile.addSignal(p);
             edfFile.addSignal(e);
@@ -444,14 +441,14 @@ namespace Nautilus
                 if (calcRtime >= 0)
                 {
                     rTimeList.Add((uint)calcRtime);
-                    sbpList.Add((uint)result.sbp);
-                    dbpList.Add((uint)result.dbp);
-                    hrList.Add((uint)result.hr);
-                    vagaltoneList.Add((uint)result.vagalTone);
-                    sdnnList.Add((uint)result.sdnn);
-                    artelastList.Add((uint)result.artElast);
-                    pwvList.Add((uint)result.pulseWavVel);
-                    pwaList.Add((uint)result.pwa);
+                    sbpList.Add(result.sbp);
+                    dbpList.Add(result.dbp);
+                    hrList.Add(result.hr);
+                    vagaltoneList.Add(result.vagalTone);
+                    sdnnList.Add(result.sdnn);
+                    artelastList.Add(result.artElast);
+                    pwvList.Add(result.pulseWavVel);
+                    pwaList.Add(result.pwa);
                 }
             }
 
@@ -590,7 +587,7 @@ namespace Nautilus
             // two clocks can be compared. For example, 4500 packets give 90000 ms.
             systime.values = new List<uint> () { 0, (ecgPulseIndexOnStop - ecgPulseIndexOnStart) * 20 };
 
-            TimeSpan diffrecording = (TimeSpan) (stopRecDatetime - startRecDatetime);
+            TimeSpan diffrecording = stopRecDatetime - startRecDatetime;
             FIFSignal apptime = new FIFSignal ();
             apptime.Label = "apptime";
             apptime.PhysicalDimension = "ms";

@@ -30,12 +30,10 @@ namespace Nautilus
             // the length checks in the property setters would also pass for them.
             _PatientInformation = new EDFLocalPatientIdentification(getFixedLengthString(string.Empty, EDFHeader.FixedLength_LocalPatientIdentification).ToCharArray());
             _RecordingInformation = new EDFLocalRecordingIdentification(getFixedLengthString(string.Empty, EDFHeader.FixedLength_LocalRecordingIdentifiaction).ToCharArray());
-            DateTime minimum = DateTime.MinValue;
             // DateTime.MinValue gives "01.01.01" as the start date and "00.00.00" as the start
             // time, in the same 24-hour "HH" format as the StartDateTime setter.
-            StartDateFIF = minimum.ToString("dd.MM.yy");
-            minimum = DateTime.MinValue;
-            StartTimeFIF = minimum.ToString("HH.mm.ss");
+            StartDateFIF = DateTime.MinValue.ToString("dd.MM.yy");
+            StartTimeFIF = DateTime.MinValue.ToString("HH.mm.ss");
             NumberOfBytes = 1024;
             Reserved = "";
             MinusOne = -1;

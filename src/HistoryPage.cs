@@ -136,7 +136,7 @@ namespace Nautilus
                 PlotMargins = new OxyThickness(40, 0, 40, 20),
 
                 Title = AppResources.SBP_long,
-                TitleFontSize = (double)Device.GetNamedSize(NamedSize.Small, typeof(Label)),
+                TitleFontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
             };
             pmSBPtendency.Axes.Add(new CategoryAxis { Position = AxisPosition.Left, IsPanEnabled = false, IsZoomEnabled = false });
             pmSBPtendency.Axes.Add(new OxyPlot.Axes.LinearAxis { Position = AxisPosition.Bottom, IsPanEnabled = false, IsZoomEnabled = false, AbsoluteMinimum = ABS_MIN, AbsoluteMaximum = ABS_MAX });
@@ -206,7 +206,7 @@ namespace Nautilus
                 PlotMargins = new OxyThickness(40, 0, 40, 20),
 
                 Title = AppResources.DBP_long,
-                TitleFontSize = (double)Device.GetNamedSize(NamedSize.Small, typeof(Label)),
+                TitleFontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
             };
             pmDBPtendency.Axes.Add(new CategoryAxis { Position = AxisPosition.Left, IsPanEnabled = false, IsZoomEnabled = false });
             pmDBPtendency.Axes.Add(new OxyPlot.Axes.LinearAxis { Position = AxisPosition.Bottom, IsPanEnabled = false, IsZoomEnabled = false, AbsoluteMinimum = ABS_MIN, AbsoluteMaximum = ABS_MAX });
@@ -256,7 +256,7 @@ namespace Nautilus
                 PlotMargins = new OxyThickness(40, 0, 40, 40),
 
                 Title = AppResources.PWV_long,
-                TitleFontSize = (double)Device.GetNamedSize(NamedSize.Small, typeof(Label)),
+                TitleFontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
             };
             pmPWVtendency.Axes.Add(new CategoryAxis { Position = AxisPosition.Left, IsPanEnabled = false, IsZoomEnabled = false });
 

@@ -19,7 +19,7 @@ namespace Nautilus
             {
                 return ((double)array[middle] + (double)array[middle - 1]) / 2.0;
             }
-            return (double)array[middle];
+            return array[middle];
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace Nautilus
                 {
                     if (App.bleViewModel.nautilusCom.healthParams[index].sbp != 0 && App.bleViewModel.nautilusCom.healthParams[index].dbp != 0)
                     {
-                        list.Add(new BloodPressure((int)App.bleViewModel.nautilusCom.healthParams[index].sbp, (int)App.bleViewModel.nautilusCom.healthParams[index].dbp));
+                        list.Add(new BloodPressure(App.bleViewModel.nautilusCom.healthParams[index].sbp, App.bleViewModel.nautilusCom.healthParams[index].dbp));
                     }
                     index--;
                     if (index < 0) break;
@@ -49,8 +49,8 @@ namespace Nautilus
                 if (list.Count != 0)
                 {
                     // The average is truncated toward zero, so 120.9 becomes 120.
-                    bp.systolic = (int)list.Average((BloodPressure item) => item.systolic);
-                    bp.diastolic = (int)list.Average((BloodPressure item) => item.diastolic);
+                    bp.systolic = (int)list.Average(item => item.systolic);
+                    bp.diastolic = (int)list.Average(item => item.diastolic);
                 }
             }
             return bp;
@@ -72,15 +72,15 @@ namespace Nautilus
                 {
                     if (App.bleViewModel.nautilusCom.healthParams[index].sbp != 0 && App.bleViewModel.nautilusCom.healthParams[index].dbp != 0)
                     {
-                        list.Add(new BloodPressure((int)App.bleViewModel.nautilusCom.healthParams[index].sbp, (int)App.bleViewModel.nautilusCom.healthParams[index].dbp));
+                        list.Add(new BloodPressure(App.bleViewModel.nautilusCom.healthParams[index].sbp, App.bleViewModel.nautilusCom.healthParams[index].dbp));
                     }
                     index--;
                     if (index < 0) break;
                 }
                 if (list.Count != 0)
                 {
-                    bp.systolic = (int)GetMedian(list.Select((BloodPressure item) => item.systolic).ToArray());
-                    bp.diastolic = (int)GetMedian(list.Select((BloodPressure item) => item.diastolic).ToArray());
+                    bp.systolic = (int)GetMedian(list.Select(item => item.systolic).ToArray());
+                    bp.diastolic = (int)GetMedian(list.Select(item => item.diastolic).ToArray());
                 }
             }
             return bp;

@@ -358,7 +358,7 @@ namespace Nautilus
                 // Wait 100 ms after sending the user data before opening the calibration page.
                 await Task.Delay(100);
 
-                (Application.Current.MainPage as MainPage).Detail = new NavigationPage((Page)Activator.CreateInstance(typeof(CalibrationPage)));
+                (Application.Current.MainPage as MainPage).Detail = new NavigationPage(new CalibrationPage());
                 Application.Current.MainPage.Title = AppResources.Title_CalibrationPage;
 
             }

@@ -102,7 +102,7 @@ namespace Nautilus
             };
             // Completing SBP moves focus to DBP, and completing DBP moves it to the button, so the
             // user can enter both values from the keyboard.
-            entSBP.Completed += (object s, EventArgs e) =>
+            entSBP.Completed += (s, e) =>
             {
                 entDBP.Focus();
             };
@@ -123,7 +123,7 @@ namespace Nautilus
                 IsEnabled = false,
                 AutomationId = "entDBP"
             };
-            entDBP.Completed += (object s, EventArgs e) =>
+            entDBP.Completed += (s, e) =>
             {
                 btnNext.Focus();
             };

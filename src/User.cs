@@ -157,7 +157,7 @@ namespace Nautilus
             UserData_t ud = new UserData_t();
             ud.age = (byte)age;
             // Sex is sent as 1 for female or 2 for male.
-            ud.gender = (byte)(sex + (int)1);
+            ud.gender = (byte)(sex + 1);
             // Smoking adds 12 if true or 8 if false, and medication adds 48 if true or 32 if
             // false, all into the same byte. A non-smoking, non-medicated female gives 1 + 8 + 32
             // = 41. A smoking, medicated male gives 2 + 12 + 48 = 62.

@@ -60,8 +60,7 @@ namespace Nautilus
                     slRow.Children.Add(btnEdit);
                     slRow.Children.Add(btnDelete);
 
-                    ViewCell viewCell = new ViewCell { View = slRow };
-                    return viewCell;
+                    return new ViewCell { View = slRow };
                 })
             };
 
