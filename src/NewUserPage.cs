@@ -243,10 +243,8 @@ namespace Nautilus
         {
                
             // Estimates the arterial length from height and truncates it to whole centimetres. For
-            // 180 cm: 0.49667 * 180 + 18.225 = 107.63, stored as 107. These are the same numbers
-            // as User.ARTLEN_GAIN_LEFT and ARTLEN_OFFSET_LEFT, so both places must change
-            // together.
-            user.arterialLength = (int)(0.49667f * user.height + 18.225f);
+            // 180 cm: 0.49667 * 180 + 18.225 = 107.63, stored as 107.
+            user.arterialLength = (int)(User.ARTLEN_GAIN_LEFT * user.height + User.ARTLEN_OFFSET_LEFT);
 
             // Binding the entry again makes it read arterialLength afresh. User raises no change
             // notifications in the shown code, so a plain assignment would not update the visible

@@ -160,12 +160,12 @@ namespace Nautilus
             timesStack.Orientation = StackOrientation.Horizontal;
 
             //Buttons Recording
-            btnStartRec = new Button {Text = AppResources.startRec, HeightRequest = DURATION_SHORT, HorizontalOptions = LayoutOptions.FillAndExpand, BackgroundColor = Color.LightGreen, FontSize = 24 };
+            btnStartRec = new Button {Text = AppResources.startRec, HeightRequest = 90, HorizontalOptions = LayoutOptions.FillAndExpand, BackgroundColor = Color.LightGreen, FontSize = 24 };
             btnStartRec.Clicked += BtnStartRec_Clicked;
             // Enabled state follows the data model, so only one of start and stop recording can be
             // pressed at a time.
             btnStartRec.SetBinding(Button.IsEnabledProperty, nameof(App.dataModel.IsNotRecording));
-            btnStopRec = new Button { Text = AppResources.stopRec, HeightRequest = DURATION_SHORT, HorizontalOptions = LayoutOptions.FillAndExpand, BackgroundColor = Color.Red, FontSize = 24 };
+            btnStopRec = new Button { Text = AppResources.stopRec, HeightRequest = 90, HorizontalOptions = LayoutOptions.FillAndExpand, BackgroundColor = Color.Red, FontSize = 24 };
             btnStopRec.Clicked += BtnStopRec_Clicked;
             btnStopRec.SetBinding(Button.IsEnabledProperty, nameof(App.dataModel.IsRecording));
 
@@ -176,12 +176,12 @@ namespace Nautilus
             recStack.Orientation = StackOrientation.Horizontal;
 
             //Buttons Manual Mode
-            btnStartRM = new Button { Text = AppResources.startRM, HeightRequest = DURATION_SHORT - 20, HorizontalOptions = LayoutOptions.FillAndExpand};
+            btnStartRM = new Button { Text = AppResources.startRM, HeightRequest = 70, HorizontalOptions = LayoutOptions.FillAndExpand};
             btnStartRM.Clicked += BtnStartRM_Clicked;
             // Start and stop of the manual measurement are enabled through the data model flags,
             // not set here.
             btnStartRM.SetBinding(Button.IsEnabledProperty, nameof(App.dataModel.StartRMEnabled));
-            btnStopRM = new Button { Text = AppResources.stopRM, HeightRequest = DURATION_SHORT - 20, HorizontalOptions = LayoutOptions.FillAndExpand };
+            btnStopRM = new Button { Text = AppResources.stopRM, HeightRequest = 70, HorizontalOptions = LayoutOptions.FillAndExpand };
             btnStopRM.Clicked += BtnStopRM_Clicked;
             btnStopRM.SetBinding(Button.IsEnabledProperty, nameof(App.dataModel.StopRMEnabled));
 
@@ -195,7 +195,7 @@ namespace Nautilus
             sliSeconds = new CustomSlider
             {
                 Value = 0.0,
-                Maximum = 90,
+                Maximum = DURATION_SHORT,
                 WidthRequest = App.ScreenWidth*0.5
             };
             sliSeconds.ValueChanged += OnSliderValueChanged;

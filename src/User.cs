@@ -18,9 +18,9 @@ namespace Nautilus
         }
 
         /// <summary>
-        /// These are the same gain and offset that NewUserPage.calcNewArtLen writes out as
-        /// literals. With the default height of 180 they give 107, which is the default
-        /// arterialLength of the full constructor.
+        /// The gain and offset NewUserPage.calcNewArtLen estimates the arterial length with. With
+        /// the default height of 180 they give 107, which is the default arterialLength of the
+        /// full constructor.
         /// </summary>
         public const float ARTLEN_OFFSET_LEFT = +18.225f;
         public const float ARTLEN_GAIN_LEFT = +0.49667f;
